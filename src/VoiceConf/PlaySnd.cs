@@ -1,11 +1,9 @@
-using DSoundServices;
 using NetDataLib;
 using OpusDotNet;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
-using VoiceConfGREngine;
 using WaveLib;
 using System.Runtime.InteropServices;
 using SlimDX.Multimedia;
@@ -1680,7 +1678,7 @@ namespace VoiceConf
             silenceAudioRouteBuffer = new byte[PLAYBUFFERSIZE];
             this.waveFormat = new WaveFormat();
             this.waveFormat.Channels = 1;
-            this.waveFormat.FormatTag = WaveFormatTag.Pcm;
+            this.waveFormat.FormatTag = SlimDX.Multimedia.WaveFormatTag.Pcm;
             this.waveFormat.SamplesPerSecond = WaveParameters.SAMPLESEC;
             this.waveFormat.BitsPerSample = 16;
             // 16-bit mono gives a block of 2 bytes and 2 × SAMPLESEC bytes per second.
