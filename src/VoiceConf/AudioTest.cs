@@ -44,6 +44,8 @@ namespace VoiceConf
                     WaveFormat format;
                     WavHandler.loadWavFile(fs, out format, out testData);
                 }
+                // An unreadable file is read as empty, and not again.
+                testData = testData ?? new byte[0];
             }
             if (testData.Length == 0)
             {

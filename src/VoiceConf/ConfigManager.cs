@@ -978,9 +978,9 @@ namespace VoiceConf
 
 		public NetDataLib.ContentsData buildConfigContentsData()
 		{
-			// Every config message is sent as a protobuf binary payload with an empty formatter
-			// version.
-			return new NetDataLib.ContentsData() { mType = NetDataLib.ContentsType.Binary, mLayoutKind = NetDataLib.LayoutKind.ProtoBuf, mFormatterVersion = "" };
+			// Every config message is sent as a protobuf payload with an empty formatter version,
+			// typed TEXT: the type that processTcpPackets hands to handleConfigParams.
+			return new NetDataLib.ContentsData() { mType = NetDataLib.ContentsType.TEXT, mLayoutKind = NetDataLib.LayoutKind.ProtoBuf, mFormatterVersion = "" };
 		}
 
 		public void serializeAndSend(NetDataLib.ContentsData contensData, ClientServerCommInfo commInfo)

@@ -321,13 +321,14 @@ namespace VoiceConf
         }
 
 		/// <summary>
-		/// This thread only sleeps until isFinished is set; it does no audio work itself.
+		/// Drives playback until isFinished is set. While recording, the recorder thread calls
+		/// doPlay, so this thread only waits.
 		/// </summary>
 		private void PThreadProc()
 		{
 			do
 			{
-				Thread.Sleep(500);
+				if (vm.RecordingStatus.IsRecording) Thread.Sleep(10); else doPlay();
 			}
 			while (!this.isFinished);
 		}
