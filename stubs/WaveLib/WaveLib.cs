@@ -1,5 +1,9 @@
-// Skeleton of the WaveLib stand-in; to be filled in.
+// Plain stand-in for the WaveLib system mixer (a device these Linux machines lack) and its wave
+// types, written from their callers in this engine. Volumes and mutes are kept in memory, read back
+// by the getters, and each change is logged through NetDataLib.Log.Info.
 using System;
+using System.Collections.Generic;
+using NetDataLib;
 
 namespace WaveLib
 {
@@ -19,34 +23,141 @@ namespace WaveLib
 
 namespace WaveLib.MixerLib
 {
+    /// <summary>
+    /// Mixer lines of the output device and of the audio-route output device. Volumes run from 0
+    /// to 65535 and start at full volume, unmuted.
+    /// </summary>
     public class Speaker
     {
-        public Speaker(string outputDeviceName, string audioRouteDeviceName) { throw new NotImplementedException(); }
-        public void Dispose() { throw new NotImplementedException(); }
-        public void SetMasterSpeakerVolume(uint volume) { throw new NotImplementedException(); }
-        public void GetMasterSpeakerVolume(ref uint volume) { throw new NotImplementedException(); }
-        public void MuteSpeaker() { throw new NotImplementedException(); }
-        public void UnMuteSpeaker() { throw new NotImplementedException(); }
-        public void SetARSpeakerVolume(uint volume) { throw new NotImplementedException(); }
-        public void MuteARSpeaker() { throw new NotImplementedException(); }
-        public void UnMuteARSpeaker() { throw new NotImplementedException(); }
+        private readonly string outputDeviceName;
+        private readonly string audioRouteDeviceName;
+        private uint masterVolume = 65535;
+        private bool masterMuted;
+        private uint audioRouteVolume = 65535;
+        private bool audioRouteMuted;
+
+        public Speaker(string outputDeviceName, string audioRouteDeviceName)
+        {
+            this.outputDeviceName = outputDeviceName;
+            this.audioRouteDeviceName = audioRouteDeviceName;
+            Log.Info("Speaker opened: output " + outputDeviceName + ", audio route " + audioRouteDeviceName);
+        }
+
+        public void Dispose()
+        {
+            Log.Info("Speaker closed: output " + outputDeviceName);
+        }
+
+        public void SetMasterSpeakerVolume(uint volume)
+        {
+            masterVolume = volume;
+            Log.Info("Speaker " + outputDeviceName + " volume " + volume);
+        }
+
+        public void GetMasterSpeakerVolume(ref uint volume)
+        {
+            volume = masterVolume;
+        }
+
+        public void MuteSpeaker()
+        {
+            masterMuted = true;
+            Log.Info("Speaker " + outputDeviceName + " muted");
+        }
+
+        public void UnMuteSpeaker()
+        {
+            masterMuted = false;
+            Log.Info("Speaker " + outputDeviceName + " unmuted");
+        }
+
+        public void SetARSpeakerVolume(uint volume)
+        {
+            audioRouteVolume = volume;
+            Log.Info("Audio route speaker " + audioRouteDeviceName + " volume " + volume);
+        }
+
+        public void MuteARSpeaker()
+        {
+            audioRouteMuted = true;
+            Log.Info("Audio route speaker " + audioRouteDeviceName + " muted");
+        }
+
+        public void UnMuteARSpeaker()
+        {
+            audioRouteMuted = false;
+            Log.Info("Audio route speaker " + audioRouteDeviceName + " unmuted");
+        }
     }
 
+    /// <summary>
+    /// Mixer line of the input device. The volume runs from 0 to 65535 and starts at full volume,
+    /// unmuted, with the microphone as source.
+    /// </summary>
     public class MicPhone
     {
         public enum INPUT_SOURCE { LINE_IN, MICROPHONE }
-        public MicPhone(string inputDeviceName) { throw new NotImplementedException(); }
-        public void Dispose() { throw new NotImplementedException(); }
-        public void SetMicVolume(uint volume) { throw new NotImplementedException(); }
-        public void GetMicVol(ref uint volume) { throw new NotImplementedException(); }
-        public void MuteMic() { throw new NotImplementedException(); }
-        public void UnMuteMic() { throw new NotImplementedException(); }
-        public void selectInputSource(INPUT_SOURCE source) { throw new NotImplementedException(); }
-        public bool isMicMuted { get { throw new NotImplementedException(); } }
+
+        private readonly string inputDeviceName;
+        private uint volume = 65535;
+        private bool muted;
+        private INPUT_SOURCE inputSource = INPUT_SOURCE.MICROPHONE;
+
+        public MicPhone(string inputDeviceName)
+        {
+            this.inputDeviceName = inputDeviceName;
+            Log.Info("Microphone opened: " + inputDeviceName);
+        }
+
+        public void Dispose()
+        {
+            Log.Info("Microphone closed: " + inputDeviceName);
+        }
+
+        public void SetMicVolume(uint volume)
+        {
+            this.volume = volume;
+            Log.Info("Microphone " + inputDeviceName + " volume " + volume);
+        }
+
+        public void GetMicVol(ref uint volume)
+        {
+            volume = this.volume;
+        }
+
+        public void MuteMic()
+        {
+            muted = true;
+            Log.Info("Microphone " + inputDeviceName + " muted");
+        }
+
+        public void UnMuteMic()
+        {
+            muted = false;
+            Log.Info("Microphone " + inputDeviceName + " unmuted");
+        }
+
+        public void selectInputSource(INPUT_SOURCE source)
+        {
+            inputSource = source;
+            Log.Info("Microphone " + inputDeviceName + " source " + source);
+        }
+
+        public bool isMicMuted
+        {
+            get { return muted; }
+        }
     }
 
+    /// <summary>Keeps the last level reported per channel (the play thread reports them).</summary>
     public class VolumeMeter
     {
-        public void AddValue(string channel, float level) { throw new NotImplementedException(); }
+        private readonly Dictionary<string, float> levels = new Dictionary<string, float>();
+
+        public void AddValue(string channel, float level)
+        {
+            lock (levels)
+                levels[channel] = level;
+        }
     }
 }
