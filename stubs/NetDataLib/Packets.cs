@@ -40,6 +40,17 @@ namespace NetDataLib
         [ProtoMember(4)] public bool mSenderIsManikinWithSecondGenLinkbox;
         [ProtoMember(5)] public bool mSenderIsVirtualManikin;
         [ProtoMember(6)] public ChannelStatus[] mChannelStatus;
+
+        /// <summary>
+        /// Tells an empty channel list (a manikin with no channels) from none: protobuf writes
+        /// nothing for either.
+        /// </summary>
+        [ProtoMember(7)]
+        private bool HasChannelStatus
+        {
+            get { return mChannelStatus != null; }
+            set { mChannelStatus = value && mChannelStatus == null ? new ChannelStatus[0] : mChannelStatus; }
+        }
     }
 
     /// <summary>
@@ -69,10 +80,20 @@ namespace NetDataLib
         [ProtoMember(2)] public LayoutKind mLayoutKind;
         [ProtoMember(3)] public string mFormatterVersion;
         [ProtoMember(4)] public SoundFormatterType mFormatterType;
-        [ProtoMember(5)] public string[] mReceivers;
+        public string[] mReceivers;
         [ProtoMember(6)] public int mSequenceNumber;
         [ProtoMember(7)] public int mSequenceEndNumber;
         [ProtoMember(8)] private byte[] mBinary;
+
+        /// <summary>
+        /// mReceivers on the wire: a null receiver goes as an empty string, so positions hold.
+        /// </summary>
+        [ProtoMember(5)]
+        private string[] Receivers
+        {
+            get { return mReceivers == null ? null : Array.ConvertAll(mReceivers, r => r ?? ""); }
+            set { mReceivers = value; }
+        }
 
         public void SetBinary(byte[] data)
         {

@@ -151,8 +151,14 @@ namespace VoiceConf.Tests
         }
 
         [Fact]
-        public void SimPacketKeepsOptionalValuesAndUnreadableBytesGiveNull()
+        public void SerializationKeepsPositionsAndOptionalValuesAndRefusesUnreadableBytes()
         {
+            DataPacket packet = new DataPacket { mContentsData = new ContentsData { mReceivers = new[] { null, "a" } } };
+            Assert.Equal(new[] { "", "a" }, DataSerialization.DeserializePacket(DataSerialization.SerializePacket(packet)).mContentsData.mReceivers);
+            // A manikin with no channels sends an empty list, which the engine reads as "remove it".
+            SoundData noChannels = new SoundData { mSender = "m", mChannelStatus = new ChannelStatus[0] };
+            Assert.Empty(DataSerialization.DeserializeSoundData(DataSerialization.SerializeSoundData(noChannels)).mChannelStatus);
+
             SimPacket keepAlive = new SimPacket(0, SimCodec.SPEEX, new byte[0]) { cutOffFrequency = 4000, speakerVolume = 80 };
             SimPacket back = SimPacketSerialization.Deserialize(SimPacketSerialization.Serialize(keepAlive));
             Assert.Equal(new uint?[] { 4000, null, 80 }, new[] { back.cutOffFrequency, back.micVolume, back.speakerVolume });
