@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,16 +13,35 @@ namespace VoiceConf.Tests
     /// <summary>
     /// The engine is a process-wide singleton that cannot be started twice, so every test that
     /// needs it shares this one instance, started the way the start program starts it. The
-    /// delegates that the engine calls record what they are told in Events.
+    /// delegates that the engine calls record what they are told in Events. The user's settings
+    /// in the registry are set aside for the run, so that the engine starts from the shipped
+    /// settings, and put back when the process exits.
     /// </summary>
     public class EngineFixture
     {
+        public const string SettingsKey = "SOFTWARE\\Zalrevel Medical\\VoiceConferenceApplication";
+
         public VoiceManager Vm;
         public ConfigManager Config;
         public ConcurrentQueue<string> Events = new ConcurrentQueue<string>();
 
         public EngineFixture()
         {
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingsKey);
+            Dictionary<string, object> saved = (key == null) ? null : key.GetValueNames().ToDictionary(n => n, n => key.GetValue(n));
+            Registry.CurrentUser.DeleteSubKeyTree(SettingsKey, false);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(SettingsKey, false);
+                if (saved != null)
+                {
+                    RegistryKey restored = Registry.CurrentUser.CreateSubKey(SettingsKey);
+                    foreach (KeyValuePair<string, object> value in saved)
+                    {
+                        restored.SetValue(value.Key, value.Value);
+                    }
+                }
+            };
             VoiceManager.VoiceConfForm = new Form();
             Vm = VoiceManager.sGet();
             Config = ConfigManager.sGet();
