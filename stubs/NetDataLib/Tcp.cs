@@ -116,7 +116,7 @@ namespace NetDataLib
         }
 
         /// <summary>
-        /// Serializes the packet and sends it once to each connected peer address.
+        /// Serializes the packet and sends it on every connection.
         /// </summary>
         public void SendDataPacket(DataPacket packet)
         {
@@ -127,13 +127,8 @@ namespace NetDataLib
             frame[2] = (byte)(data.Length >> 8);
             frame[3] = (byte)data.Length;
             Buffer.BlockCopy(data, 0, frame, 4, data.Length);
-            HashSet<string> reached = new HashSet<string>();
             foreach (SocketReceiver client in getClientList())
             {
-                if (!reached.Add(client.mIp))
-                {
-                    continue;
-                }
                 try
                 {
                     lock (client.mSendLock)
@@ -145,7 +140,6 @@ namespace NetDataLib
                 {
                     // The connection's receive thread sees the closed socket and raises ConnectionLost.
                     ClientWarningManager.get().reportException(e, "TCP send to " + client.mIp + " failed");
-                    reached.Remove(client.mIp);
                     Remove(client);
                 }
             }

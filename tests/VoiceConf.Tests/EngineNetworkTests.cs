@@ -50,6 +50,22 @@ namespace VoiceConf.Tests
             return peer;
         }
 
+        /// <summary>
+        /// The first packet the peer receives that fits, within five seconds.
+        /// </summary>
+        public static DataPacket Take(BlockingCollection<DataPacket> received, Func<DataPacket, bool> fits)
+        {
+            DataPacket packet;
+            while (received.TryTake(out packet, 5000))
+            {
+                if (fits(packet))
+                {
+                    return packet;
+                }
+            }
+            throw new TimeoutException("no fitting packet arrived");
+        }
+
         public static DataPacket SoundStatus(string sender, bool manikin, params ChannelStatus[] channels)
         {
             ContentsData contents = new ContentsData { mType = ContentsType.SOUND, mLayoutKind = LayoutKind.CONTIGUOUS_INCOMING, mFormatterVersion = "" };
@@ -93,17 +109,17 @@ namespace VoiceConf.Tests
             Assert.True(engine.Vm.getChannels()["NetCh"]["statuspeer"].isOnline());
             Assert.Equal("127.0.0.1", engine.Vm.GetConnectBackList()["statuspeer"]);
 
-            peer.SendDataPacket(SoundStatus("statuspeer", false, new ChannelStatus { mName = "OtherCh", mStatus = 1 }));
-            WaitFor(() => !engine.Vm.getChannels()["NetCh"].ContainsKey("statuspeer"), "leaving the channel was not applied");
+            peer.SendDataPacket(SoundStatus("statuspeer", false, new ChannelStatus { mName = "NetCh", mStatus = 0 }));
+            WaitFor(() => !engine.Vm.getChannels()["NetCh"]["statuspeer"].isOnline(), "the new status was not applied");
 
             engine.Vm.setChannelData("NetCh", 1);
-            DataPacket status = received.GetConsumingEnumerable().First(p => p.mContentsData.mType == ContentsType.SOUND);
+            DataPacket status = Take(received, p => p.mContentsData.mType == ContentsType.SOUND);
             SoundData sound = DataSerialization.DeserializeSoundData(status.mContentsData.GetBinary());
             Assert.Equal(engine.Vm.getLocalMachineName(), sound.mSender);
             Assert.Contains(sound.mChannelStatus, c => c.mName == "NetCh" && c.mStatus == 1);
 
             engine.Vm.establishChannelConnection("NetCh", "statuspeer");
-            DataPacket connect = received.GetConsumingEnumerable().First(p => p.mContentsData.mReceivers != null && p.mContentsData.mReceivers.Length == 3);
+            DataPacket connect = Take(received, p => p.mContentsData.mReceivers != null && p.mContentsData.mReceivers.Length == 3);
             Assert.Equal(new[] { "NetCh", "statuspeer" }, connect.mContentsData.mReceivers.Take(2));
             engine.Vm.removeChannelData("NetCh");
         }
