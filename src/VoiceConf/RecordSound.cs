@@ -341,8 +341,8 @@ namespace VoiceConf
                         recorderThread.Join(3000); // Wait for the thread to be finished
                     }
 
-                    // Kill the event timer
-                    timeKillEvent(fetchAudioFrameTimer);
+                    // Kill the event timer, which StartRecording sets only with useFetchAudioTimer
+                    if (ConfigManager.useFetchAudioTimer) timeKillEvent(fetchAudioFrameTimer);
 
                     // Log some stats, about how many times we fetched frames and how often we fetch them etc.
                     TimeSpan recordingDurationTimeSpan = DateTime.Now - startRecordingTime;
