@@ -1481,6 +1481,8 @@ namespace VoiceConf
                         {
                             NetDataLib.ClientWarningManager.get().reportTrace("Removing disconnected client: " + uid.Key + " ip: " + uid.Value.ipAddress);
                             mConnectedClients.Remove(uid.Key);
+                            // Before re-evaluating, which may add the client and its send address again.
+                            if (bInstructor) mServerFacade.DeleteFromSendJob(jobNameChat, "udp://" + ip + audioUdpPort);
 
                             reEvaluateBonjourData();
                         }
@@ -1519,11 +1521,6 @@ namespace VoiceConf
                     displayInstructorConnections();
                 }
                 configMngr.instructorStateChanged(newStatus);
-                if (newStatus == ConnectionStatus.DISCONNECTED)
-                {
-                    string uriStrings = "udp://" + ip + audioUdpPort;
-                    mServerFacade.DeleteFromSendJob(jobNameChat, uriStrings);
-                }
             }
             return bManikin || bInstructor;
         }
