@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -24,6 +26,7 @@ namespace VoiceConf.Tests
         public VoiceManager Vm;
         public ConfigManager Config;
         public ConcurrentQueue<string> Events = new ConcurrentQueue<string>();
+        public readonly string PlaybackDir = Path.Combine(Path.GetTempPath(), "voiceconf-tests-" + Process.GetCurrentProcess().Id);
 
         public EngineFixture()
         {
@@ -42,6 +45,7 @@ namespace VoiceConf.Tests
                     }
                 }
             };
+            Environment.SetEnvironmentVariable("VOICECONF_PLAYBACK_DIR", PlaybackDir);
             VoiceManager.VoiceConfForm = new Form();
             Vm = VoiceManager.sGet();
             Config = ConfigManager.sGet();
@@ -59,6 +63,23 @@ namespace VoiceConf.Tests
             Config.setVolumeLevelChangeDelegate((op, volume) => Events.Enqueue("volume " + op + " " + volume));
             Vm.startNetwork();
             Vm.startPlaying();
+        }
+
+        /// <summary>
+        /// The samples that an output device has played so far (the default device is Guid.Empty).
+        /// </summary>
+        public short[] Played(Guid device)
+        {
+            string path = Path.Combine(PlaybackDir, device + ".raw");
+            byte[] bytes;
+            using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                bytes = new byte[file.Length & ~1L];
+                file.Read(bytes, 0, bytes.Length);
+            }
+            short[] samples = new short[bytes.Length / 2];
+            Buffer.BlockCopy(bytes, 0, samples, 0, bytes.Length);
+            return samples;
         }
     }
 
