@@ -730,7 +730,8 @@ namespace VoiceConf
             //AUDIO: RECORD FROM WAV/PCM FILE IF SPECIFIED	
 			if (this.RecordingStatus.IsRecordingFromWav || ConfigManager.wavTxFromFile )
             {
-                if (this.wavHandler.isPlaying) 
+                // The test tone of wavTxFromFile is mixed in without playing, as MixNextBytes expects.
+                if (this.wavHandler.isPlaying || ConfigManager.wavTxFromFile)
                 {
                     data = this.wavHandler.MixNextBytes(data, this.waveFormat);
                 }

@@ -299,6 +299,8 @@ namespace NetDataLib
                 {
                     IPAddress bindAddress = local != null && !local.Equals(IPAddress.Any) ? local : mLocalAddress;
                     Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                    // Lets a device on this host, such as a link box, use the same port on its own address.
+                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     socket.Bind(new IPEndPoint(bindAddress, parsed.Port));
                     mListeners[parsed.Port] = socket;
                     TcpManager.StartThread(() => Listen(socket, parsed.Port));
