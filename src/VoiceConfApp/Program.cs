@@ -50,6 +50,9 @@ namespace VoiceConfApp
             config.setTwoWayCommunicationSettingChangeDelegate(on => log.reportTrace("Two-way communication: " + on));
             config.setEchoCancellingStateChangeDelegate(on => log.reportTrace("Echo cancelling: " + on));
             config.setVolumeLevelChangeDelegate((op, volume) => log.reportTrace("Volume change: " + op + " " + volume));
+            // A new rate or buffer size takes effect when the devices are opened again; not on the
+            // play thread, which SetBufferSize runs on and which the reset stops.
+            config.soundQualityChange = () => form.BeginInvoke(new Action(vm.ResetAudioDevices));
             vm.setInstructorConnectionDelegate(() => log.reportTrace("Connected instructors: " + String.Join(", ", vm.getConnectedInstructors().Cast<string>())));
             vm.setManikinConnectionDelegate(() => log.reportTrace("Connected manikins: " + String.Join(", ", vm.getConnectedManikins().Cast<string>())));
             vm.setChannelUpdateDelegate(() =>

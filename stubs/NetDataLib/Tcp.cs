@@ -209,9 +209,9 @@ namespace NetDataLib
             {
                 mClients.Add(client);
             }
-            Raise(ConnectionAdded, client.mIp);
             EndPoint local = socket.LocalEndPoint;
             EndPoint remote = socket.RemoteEndPoint;
+            Raise(ConnectionAdded, client.mIp);
             byte[] header = new byte[4];
             try
             {
