@@ -331,15 +331,14 @@ namespace VoiceConf
             if ( !this.RecordingStatus.IsRecording ) 
             {
                 lock ( this.recordingChangeLock ) {
-                    this.FadeOutRecordingSoundFilter.initFadeSound();
                     this.RecordingStatus.Disable(true, true, true);
-                    isFinished = true;
 
                     if ( this.recorderThread != null && this.recorderThread.IsAlive ) {
-                        // The thread gets up to three seconds to leave its loop on its own after
-                        // isFinished is set; only if still alive afterwards is it aborted below.
+                        // The thread gets up to three seconds to send the fade-out and leave its
+                        // loop on its own; only if still alive afterwards is it aborted below.
                         recorderThread.Join(3000); // Wait for the thread to be finished
                     }
+                    isFinished = true;
 
                     // Kill the event timer, which StartRecording sets only with useFetchAudioTimer
                     if (ConfigManager.useFetchAudioTimer) timeKillEvent(fetchAudioFrameTimer);
