@@ -254,7 +254,7 @@ namespace VoiceConf.Tests
         [Fact]
         public void LateFrameIsPlayedInSequenceOrder()
         {
-            List<short[]> played = Listen("listen-late", new[] { 2000, 3000, 4000, 0 }, (3, Flat(3000)), (2, Flat(2000)), (4, Flat(4000)));
+            List<short[]> played = Listen("listen-late", new[] { 2000, 3000, 4000, 4000, 0 }, (3, Flat(3000)), (2, Flat(2000)), (4, Flat(4000)));
             // The first frame after silence is faded in over its length.
             Assert.True(played[0][0] < 20 && played[0][Frame - 1] == 2000);
         }
@@ -263,7 +263,7 @@ namespace VoiceConf.Tests
         public void DuplicateFrameIsDropped()
         {
             // A second frame 1 after the lead frame has played, so only the duplicate check keeps it out.
-            Listen("listen-dup", new[] { 2000, 3000, 4000, 0 }, (1, Flat(9000)), (2, Flat(2000)), (3, Flat(3000)), (4, Flat(4000)));
+            Listen("listen-dup", new[] { 2000, 3000, 4000, 4000, 0 }, (1, Flat(9000)), (2, Flat(2000)), (3, Flat(3000)), (4, Flat(4000)));
         }
 
         [Fact]
@@ -273,7 +273,7 @@ namespace VoiceConf.Tests
             ConfigManager.compensateByRepeatNos = 1;
             try
             {
-                Listen("listen-loss", new[] { 2000, 3000, 3000, 0, 6000, 7000, 0 }, (2, Flat(2000)), (3, Flat(3000)), (6, Flat(6000)), (7, Flat(7000)));
+                Listen("listen-loss", new[] { 2000, 3000, 3000, 0, 6000, 7000, 7000, 0 }, (2, Flat(2000)), (3, Flat(3000)), (6, Flat(6000)), (7, Flat(7000)));
             }
             finally
             {
@@ -295,7 +295,7 @@ namespace VoiceConf.Tests
             vm.SetChannelVolume(Channel, 0.25f);
             try
             {
-                Listen("listen-volume", new[] { 1000, 1000, 1000, 0 }, (2, Flat(8000)), (3, Flat(8000)), (4, Flat(8000)));
+                Listen("listen-volume", new[] { 1000, 1000, 1000, 1000, 0 }, (2, Flat(8000)), (3, Flat(8000)), (4, Flat(8000)));
             }
             finally
             {
@@ -326,21 +326,11 @@ namespace VoiceConf.Tests
         [Fact]
         public void UnderrunReplaysLastBufferReversedThenPlaysSilence()
         {
-            FieldInfo replays = typeof(ConfigManager).GetField("maxUnderrunReplays");
-            object oldReplays = replays.GetValue(null);
-            replays.SetValue(null, 1);
-            try
-            {
-                short[] ramp = Enumerable.Range(0, Frame).Select(i => (short)(100 + 20 * i)).ToArray();
-                List<short[]> played = Listen("listen-underrun", new[] { 3000, 3000, 6480, 6480, 0 }, (2, Flat(3000)), (3, Flat(3000)), (4, ramp));
-                Assert.Equal(ramp, played[2]);
-                Assert.Equal(ramp.Reverse(), played[3]);
-                Assert.All(played[4], s => Assert.Equal(0, s));
-            }
-            finally
-            {
-                replays.SetValue(null, oldReplays);
-            }
+            short[] ramp = Enumerable.Range(0, Frame).Select(i => (short)(100 + 20 * i)).ToArray();
+            List<short[]> played = Listen("listen-underrun", new[] { 3000, 3000, 6480, 6480, 0 }, (2, Flat(3000)), (3, Flat(3000)), (4, ramp));
+            Assert.Equal(ramp, played[2]);
+            Assert.Equal(ramp.Reverse(), played[3]);
+            Assert.All(played[4], s => Assert.Equal(0, s));
         }
     }
 }
