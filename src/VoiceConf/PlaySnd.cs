@@ -926,12 +926,10 @@ namespace VoiceConf
                 if (currentSoundFilter.fadingSound)
                 {
                     // Speex output is already in tmpData as floats; the default branch converts
-                    // the PCM bytes.
+                    // the PCM bytes (decoded ones for the other codecs).
                     switch (format)
                     {
                         case SoundFormatterType.SPEEX:
-                            break;
-                        case SoundFormatterType.OPUS:
                             break;
                         default:
                             tmpData = ConvertByteArrayToFloatArray(data);

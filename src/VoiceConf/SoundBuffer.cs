@@ -652,13 +652,11 @@ namespace VoiceConf
 
                     if (filter.fadingSound == true)
                     {
-                      // For SPEEX and OPUS, floatBuf is not rebuilt from data here, so the fade is
-                      // applied to whatever floatBuf currently holds. Only the SPEEX path fills it
-                      // with the decoded samples.
+                      // The SPEEX path already holds its decoded samples in floatBuf; every other
+                      // format is converted from the decoded data.
                       switch (formaterType)
                       {
                         case VoiceConfTypes.SoundFormatterType.SPEEX:
-                        case VoiceConfTypes.SoundFormatterType.OPUS:
                         {
                           break;
                         }
