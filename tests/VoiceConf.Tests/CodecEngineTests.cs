@@ -101,13 +101,21 @@ namespace VoiceConf.Tests
             return sent;
         }
 
-        private static DataPacket Pcm(short[] samples, int seqNo)
+        /// <summary>
+        /// A voice packet from sender in the channel.
+        /// </summary>
+        private static DataPacket Packet(SoundFormatterType type, byte[] data, int seqNo, string sender, string channel)
         {
-            ContentsData contents = new ContentsData { mType = ContentsType.SOUND, mFormatterType = SoundFormatterType.PCM_UNCOMPRESSED, mSequenceNumber = seqNo };
-            byte[] pcm = new byte[samples.Length * 2];
-            Buffer.BlockCopy(samples, 0, pcm, 0, pcm.Length);
-            contents.SetBinary(pcm);
-            return new DataPacket { mContentsData = contents };
+            ContentsData contents = new ContentsData { mType = ContentsType.SOUND, mFormatterType = type, mSequenceNumber = seqNo, mReceivers = new[] { channel } };
+            contents.SetBinary(data);
+            return new DataPacket { mSenderId = sender, mContentsData = contents };
+        }
+
+        private static byte[] Bytes(short[] samples)
+        {
+            byte[] bytes = new byte[samples.Length * 2];
+            Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
+            return bytes;
         }
 
         /// <summary>
@@ -178,7 +186,7 @@ namespace VoiceConf.Tests
                 ConfigManager.Compression = compression;
                 vm.initCodec();
                 vm.SetCodec(CodecOf(compression));
-                List<DataPacket> sent = Talk(Tone(1000, amplitude, Rate), 1500, p => vm.processChat(p.With("codecpeer", "CodecCh")));
+                List<DataPacket> sent = Talk(Tone(1000, amplitude, Rate), 1500, p => vm.processChat(Packet(p.mContentsData.mFormatterType, p.mContentsData.GetBinary(), p.mContentsData.mSequenceNumber, "codecpeer", "CodecCh")));
                 Assert.InRange(sent.Count, 50, 100);
                 Assert.All(sent, p => Assert.Equal(CodecOf(compression), p.mContentsData.mFormatterType));
                 Assert.All(sent, p => Assert.True(packetBytes == 0 || p.mContentsData.GetBinary().Length == packetBytes));
@@ -218,9 +226,9 @@ namespace VoiceConf.Tests
                 // Noise reduction is off on this manikin: the canceller's denoiser is rebuilt without
                 // it, so that only echo cancelling can remove the steady tone.
                 engine.Vm.webRTC_ConfigChanged();
-                short[] played = Tone(1000, 8000, Frame);
+                byte[] played = Bytes(Tone(1000, 8000, Frame));
                 int seqNo = 0;
-                List<DataPacket> sent = Talk(Tone(1000, 4000, Rate, 5), 3500, p => engine.Vm.processChat(Pcm(played, ++seqNo).With("echopeer", "EchoCh")));
+                List<DataPacket> sent = Talk(Tone(1000, 4000, Rate, 5), 3500, p => engine.Vm.processChat(Packet(SoundFormatterType.PCM_UNCOMPRESSED, played, ++seqNo, "echopeer", "EchoCh")));
                 return MeanSquare(DecodeOpus(sent, sent.Count - 60).Take(50 * Frame).ToArray());
             }
             finally
@@ -290,16 +298,13 @@ namespace VoiceConf.Tests
             try
             {
                 ConfigManager.reorderCompressedFrames = reorderCompressedFrames;
-                byte[] pcm = new byte[Frame * 2];
-                Buffer.BlockCopy(Tone(1000, 8000, Frame), 0, pcm, 0, pcm.Length);
+                byte[] pcm = Bytes(Tone(1000, 8000, Frame));
                 for (int n = 1; n <= 50; n++)
                 {
-                    byte[] packet = encoder.Encode(pcm, pcm.Length, out int length);
-                    Array.Resize(ref packet, length);
-                    DataPacket data = Pcm(new short[0], n).With("fadepeer" + reorderCompressedFrames, "FadeCh");
-                    data.mContentsData.mFormatterType = SoundFormatterType.OPUS;
-                    data.mContentsData.SetBinary(packet);
-                    engine.Vm.player.OnWriteBuffer(data, "FadeCh", n <= 10);
+                    byte[] opus = encoder.Encode(pcm, pcm.Length, out int length);
+                    Array.Resize(ref opus, length);
+                    DataPacket packet = Packet(SoundFormatterType.OPUS, opus, n, "fadepeer" + reorderCompressedFrames, "FadeCh");
+                    engine.Vm.player.OnWriteBuffer(packet, "FadeCh", n <= 10);
                     Thread.Sleep(20);
                 }
                 // The 40 sounding frames, the first 25 of them fading in, are all heard: counted in
@@ -313,19 +318,6 @@ namespace VoiceConf.Tests
                 ConfigManager.reorderCompressedFrames = before;
                 engine.Vm.removeChannelData("FadeCh");
             }
-        }
-    }
-
-    internal static class PacketExtensions
-    {
-        /// <summary>
-        /// The packet as coming from sender in the channel.
-        /// </summary>
-        public static DataPacket With(this DataPacket packet, string sender, string channel)
-        {
-            packet.mSenderId = sender;
-            packet.mContentsData.mReceivers = new[] { channel };
-            return packet;
         }
     }
 }
