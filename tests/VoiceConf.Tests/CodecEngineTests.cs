@@ -228,7 +228,7 @@ namespace VoiceConf.Tests
                 engine.Vm.webRTC_ConfigChanged();
                 byte[] played = Bytes(Tone(1000, 8000, Frame));
                 int seqNo = 0;
-                List<DataPacket> sent = Talk(Tone(1000, 4000, Rate, 5), 3500, p => engine.Vm.processChat(Packet(SoundFormatterType.PCM_UNCOMPRESSED, played, ++seqNo, "echopeer", "EchoCh")));
+                List<DataPacket> sent = Talk(Tone(1000, 4000, Rate, 5), 3500, p => engine.Vm.processChat(Packet(SoundFormatterType.PCM_UNCOMPRESSED, played, ++seqNo, "echopeer" + cancelling, "EchoCh")));
                 return MeanSquare(DecodeOpus(sent, sent.Count - 60).Take(50 * Frame).ToArray());
             }
             finally
