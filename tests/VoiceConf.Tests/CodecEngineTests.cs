@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using NetDataLib;
 using VoiceConfTypes;
 using Xunit;
+using static VoiceConf.Tests.EngineAudio;
 
 namespace VoiceConf.Tests
 {
@@ -20,20 +17,12 @@ namespace VoiceConf.Tests
     [Collection("Engine")]
     public class CodecEngineTests
     {
-        private const int Rate = 16000, Frame = 320, Port = 11316;
+        private const int Frame = 320;
         private readonly EngineFixture engine;
 
         public CodecEngineTests(EngineFixture engine)
         {
             this.engine = engine;
-        }
-
-        /// <summary>
-        /// Samples of a sine (periods that fit a 20 ms frame keep looped files and frames seamless).
-        /// </summary>
-        private static short[] Tone(int hz, int amplitude, int count, int delay = 0)
-        {
-            return Enumerable.Range(0, count).Select(i => (short)(amplitude * Math.Sin(2 * Math.PI * hz * (i - delay) / Rate))).ToArray();
         }
 
         private static double MeanSquare(short[] x)
@@ -49,73 +38,6 @@ namespace VoiceConf.Tests
                 sum += (double)x[i] * x[i];
             }
             return count == 0 ? 0 : sum / count;
-        }
-
-        /// <summary>
-        /// Holds the talk button with the capture file playing the samples (mono, written as stereo)
-        /// for the given time; returns the voice packets the engine sent, each also handed to each.
-        /// </summary>
-        private List<DataPacket> Talk(short[] capture, int milliseconds, Action<DataPacket> each)
-        {
-            string file = Path.GetTempFileName(), before = Environment.GetEnvironmentVariable("VOICECONF_CAPTURE_FILE");
-            byte[] stereo = new byte[capture.Length * 4];
-            for (int i = 0; i < capture.Length; i++)
-            {
-                Buffer.BlockCopy(capture, i * 2, stereo, i * 4, 2);
-                Buffer.BlockCopy(capture, i * 2, stereo, i * 4 + 2, 2);
-            }
-            File.WriteAllBytes(file, stereo);
-            List<DataPacket> sent = new List<DataPacket>();
-            using (UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, Port)))
-            {
-                engine.Vm.addSendJob("udp://127.0.0.1:" + Port + "/", false);
-                Environment.SetEnvironmentVariable("VOICECONF_CAPTURE_FILE", file);
-                engine.Vm.startRecording(true, false, false);
-                Stopwatch watch = Stopwatch.StartNew();
-                try
-                {
-                    // The fade-out after the stop is sent too: take packets until 300 ms pass without one.
-                    for (long last = 0; watch.ElapsedMilliseconds < Math.Max(milliseconds, last + 300);)
-                    {
-                        if (watch.ElapsedMilliseconds >= milliseconds && engine.Vm.RecordingStatus.IsRecording)
-                        {
-                            engine.Vm.stopRecording(true, false, false);
-                        }
-                        if (udp.Client.Poll(50000, SelectMode.SelectRead))
-                        {
-                            IPEndPoint from = null;
-                            DataPacket packet = DataSerialization.DeserializePacket(udp.Receive(ref from));
-                            sent.Add(packet);
-                            each?.Invoke(packet);
-                            last = watch.ElapsedMilliseconds;
-                        }
-                    }
-                }
-                finally
-                {
-                    engine.Vm.stopRecording(true, false, false);
-                    Environment.SetEnvironmentVariable("VOICECONF_CAPTURE_FILE", before);
-                    File.Delete(file);
-                }
-            }
-            return sent;
-        }
-
-        /// <summary>
-        /// A voice packet from sender in the channel.
-        /// </summary>
-        private static DataPacket Packet(SoundFormatterType type, byte[] data, int seqNo, string sender, string channel)
-        {
-            ContentsData contents = new ContentsData { mType = ContentsType.SOUND, mFormatterType = type, mSequenceNumber = seqNo, mReceivers = new[] { channel } };
-            contents.SetBinary(data);
-            return new DataPacket { mSenderId = sender, mContentsData = contents };
-        }
-
-        private static byte[] Bytes(short[] samples)
-        {
-            byte[] bytes = new byte[samples.Length * 2];
-            Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
-            return bytes;
         }
 
         /// <summary>
@@ -186,7 +108,7 @@ namespace VoiceConf.Tests
                 ConfigManager.Compression = compression;
                 vm.initCodec();
                 vm.SetCodec(CodecOf(compression));
-                List<DataPacket> sent = Talk(Tone(1000, amplitude, Rate), 1500, p => vm.processChat(Packet(p.mContentsData.mFormatterType, p.mContentsData.GetBinary(), p.mContentsData.mSequenceNumber, "codecpeer", "CodecCh")));
+                List<DataPacket> sent = Talk(engine.Vm, Tone(1000, amplitude, Rate), 1500, p => vm.processChat(Voice(p.mContentsData.mFormatterType, p.mContentsData.GetBinary(), p.mContentsData.mSequenceNumber, "codecpeer", "CodecCh")));
                 Assert.InRange(sent.Count, 50, 100);
                 Assert.All(sent, p => Assert.Equal(CodecOf(compression), p.mContentsData.mFormatterType));
                 Assert.All(sent, p => Assert.True(packetBytes == 0 || p.mContentsData.GetBinary().Length == packetBytes));
@@ -228,7 +150,7 @@ namespace VoiceConf.Tests
                 engine.Vm.webRTC_ConfigChanged();
                 byte[] played = Bytes(Tone(1000, 8000, Frame));
                 int seqNo = 0;
-                List<DataPacket> sent = Talk(Tone(1000, 4000, Rate, 5), 3500, p => engine.Vm.processChat(Packet(SoundFormatterType.PCM_UNCOMPRESSED, played, ++seqNo, "echopeer" + cancelling, "EchoCh")));
+                List<DataPacket> sent = Talk(engine.Vm, Tone(1000, 4000, Rate, 5), 3500, p => engine.Vm.processChat(Voice(SoundFormatterType.PCM_UNCOMPRESSED, played, ++seqNo, "echopeer" + cancelling, "EchoCh")));
                 return MeanSquare(DecodeOpus(sent, sent.Count - 60).Take(50 * Frame).ToArray());
             }
             finally
@@ -263,7 +185,7 @@ namespace VoiceConf.Tests
                 engine.Vm.initCodec();
                 Random random = new Random(7);
                 short[] noise = Enumerable.Range(0, Rate).Select(i => (short)random.Next(-6000, 6000)).ToArray();
-                List<DataPacket> sent = Talk(noise, 3000, null);
+                List<DataPacket> sent = Talk(engine.Vm, noise, 3000, null);
                 return MeanSquare(DecodeOpus(sent, sent.Count - 60).Take(50 * Frame).ToArray());
             }
             finally
@@ -303,7 +225,7 @@ namespace VoiceConf.Tests
                 {
                     byte[] opus = encoder.Encode(pcm, pcm.Length, out int length);
                     Array.Resize(ref opus, length);
-                    DataPacket packet = Packet(SoundFormatterType.OPUS, opus, n, "fadepeer" + reorderCompressedFrames, "FadeCh");
+                    DataPacket packet = Voice(SoundFormatterType.OPUS, opus, n, "fadepeer" + reorderCompressedFrames, "FadeCh");
                     engine.Vm.player.OnWriteBuffer(packet, "FadeCh", n <= 10);
                     Thread.Sleep(20);
                 }

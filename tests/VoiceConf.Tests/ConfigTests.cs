@@ -96,13 +96,7 @@ namespace VoiceConf.Tests
 
         private static void Send(TcpManager peer, EchoCancellerOperation op)
         {
-            ContentsData contents = ConfigManager.sGet().buildConfigContentsData();
-            using (MemoryStream stream = new MemoryStream())
-            {
-                ProtoBuf.Serializer.Serialize(stream, new ClientServerCommInfo(CommInfoType.newEchoCancellerOp) { echoCancellerOperation = op });
-                contents.SetBinary(stream.ToArray());
-            }
-            peer.SendDataPacket(new DataPacket { mSenderId = "configpeer", mContentsData = contents });
+            peer.SendDataPacket(ConfigMessage(new ClientServerCommInfo(CommInfoType.newEchoCancellerOp) { echoCancellerOperation = op }));
         }
 
         /// <summary>

@@ -73,11 +73,11 @@ namespace VoiceConf.Tests
             return new DataPacket { mSenderId = sender, mContentsData = contents };
         }
 
-        public static DataPacket VolumeMessage(VolumeOperations op, uint level)
+        /// <summary>
+        /// A config message as ConfigManager sends it.
+        /// </summary>
+        public static DataPacket ConfigMessage(ClientServerCommInfo info)
         {
-            ClientServerCommInfo info = new ClientServerCommInfo(CommInfoType.manikinVolume);
-            info.volumeOpInfo.volumeSetting = op;
-            info.volumeOpInfo.volumeLevel = level;
             ContentsData contents = ConfigManager.sGet().buildConfigContentsData();
             using (MemoryStream stream = new MemoryStream())
             {
@@ -85,6 +85,14 @@ namespace VoiceConf.Tests
                 contents.SetBinary(stream.ToArray());
             }
             return new DataPacket { mSenderId = "configpeer", mContentsData = contents };
+        }
+
+        public static DataPacket VolumeMessage(VolumeOperations op, uint level)
+        {
+            ClientServerCommInfo info = new ClientServerCommInfo(CommInfoType.manikinVolume);
+            info.volumeOpInfo.volumeSetting = op;
+            info.volumeOpInfo.volumeLevel = level;
+            return ConfigMessage(info);
         }
 
         [Fact]
@@ -156,9 +164,7 @@ namespace VoiceConf.Tests
             {
                 foreach (string channel in new[] { "UdpOff", "UdpOn" })
                 {
-                    ContentsData contents = new ContentsData { mType = ContentsType.SOUND, mFormatterType = SoundFormatterType.PCM_UNCOMPRESSED, mReceivers = new[] { channel }, mSequenceNumber = 1 };
-                    contents.SetBinary(new byte[ConfigManager.BufferSize]);
-                    byte[] bytes = DataSerialization.SerializePacket(new DataPacket { mSenderId = "udppeer-" + channel, mContentsData = contents });
+                    byte[] bytes = DataSerialization.SerializePacket(EngineAudio.Voice(SoundFormatterType.PCM_UNCOMPRESSED, new byte[ConfigManager.BufferSize], 1, "udppeer-" + channel, channel));
                     udp.Send(bytes, bytes.Length, "127.0.0.1", 11006);
                 }
             }

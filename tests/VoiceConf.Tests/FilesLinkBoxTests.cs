@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
@@ -12,6 +10,7 @@ using NetDataLib;
 using OpusDotNet;
 using VoiceConfTypes;
 using Xunit;
+using static VoiceConf.Tests.EngineAudio;
 using static VoiceConf.Tests.EngineNetworkTests;
 
 namespace VoiceConf.Tests
@@ -34,20 +33,17 @@ namespace VoiceConf.Tests
         /// <summary>
         /// A mono 16-bit WAV file of a sine tone.
         /// </summary>
-        public static string WriteTone(double frequency, double seconds, int rate = 16000)
+        public static string WriteTone(double frequency, double seconds)
         {
             string path = Path.Combine(Path.GetTempPath(), "tone-" + frequency + "-" + Guid.NewGuid() + ".wav");
-            int count = (int)(rate * seconds);
+            byte[] data = Bytes(Tone(frequency, 9000, (int)(Rate * seconds)));
             using (BinaryWriter w = new BinaryWriter(File.Create(path)))
             {
-                w.Write(0x46464952); w.Write(36 + count * 2); w.Write(0x45564157);
+                w.Write(0x46464952); w.Write(36 + data.Length); w.Write(0x45564157);
                 w.Write(0x20746d66); w.Write(16); w.Write((short)1); w.Write((short)1);
-                w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
-                w.Write(0x61746164); w.Write(count * 2);
-                for (int i = 0; i < count; i++)
-                {
-                    w.Write((short)(9000 * Math.Sin(2 * Math.PI * frequency * i / rate)));
-                }
+                w.Write(Rate); w.Write(Rate * 2); w.Write((short)2); w.Write((short)16);
+                w.Write(0x61746164); w.Write(data.Length);
+                w.Write(data);
             }
             return path;
         }
@@ -81,13 +77,6 @@ namespace VoiceConf.Tests
         private short[] PlayedSince(int mark)
         {
             return engine.Played(Guid.Empty).Skip(mark).ToArray();
-        }
-
-        private static short[] Samples(byte[] pcm)
-        {
-            short[] samples = new short[pcm.Length / 2];
-            Buffer.BlockCopy(pcm, 0, samples, 0, samples.Length * 2);
-            return samples;
         }
 
         [Fact]
@@ -139,42 +128,6 @@ namespace VoiceConf.Tests
             }
         }
 
-        /// <summary>
-        /// Receives what the engine sends to the chat destination it is given, for the test.
-        /// </summary>
-        private sealed class ChatListener : IDisposable
-        {
-            public readonly BlockingCollection<DataPacket> Packets = new BlockingCollection<DataPacket>();
-            private readonly UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            private readonly string uri;
-
-            public ChatListener(VoiceManager vm)
-            {
-                uri = "udp://127.0.0.1:" + ((IPEndPoint)udp.Client.LocalEndPoint).Port + "/";
-                vm.addSendJob(uri, false);
-                new Thread(() =>
-                {
-                    try
-                    {
-                        IPEndPoint from = null;
-                        while (true)
-                        {
-                            Packets.Add(DataSerialization.DeserializePacket(udp.Receive(ref from)));
-                        }
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }) { IsBackground = true }.Start();
-            }
-
-            public void Dispose()
-            {
-                ServerFacade.sGet().DeleteFromSendJob("VChatChannel", uri);
-                udp.Close();
-            }
-        }
-
         [Fact]
         public void WavPlaysOnceOnTheLinkBoxChannelThenTheChannelIsRestored()
         {
@@ -189,7 +142,7 @@ namespace VoiceConf.Tests
             vm.setActiveChannel("PreviousCh");
             vm.SetCodec(SoundFormatterType.PCM_UNCOMPRESSED);
             vm.PlayFinished += onFinished;
-            using (ChatListener listener = new ChatListener(vm))
+            using (ChatCatcher listener = new ChatCatcher(vm))
             {
                 try
                 {
@@ -198,7 +151,7 @@ namespace VoiceConf.Tests
                     Assert.Equal(linkBox, vm.getActiveChannel());
                     WaitFor(() => finished, "PlayFinished was not raised");
                     WaitFor(() => vm.getActiveChannel() == "PreviousCh", "the previous channel was not restored");
-                    short[] sent = listener.Packets.ToArray()
+                    short[] sent = listener.Packets()
                         .Where(p => p.mContentsData.mReceivers[0] == linkBox)
                         .SelectMany(p => Samples(p.mContentsData.GetBinary())).ToArray();
                     Assert.InRange(ToneStretches(sent, 600), 7, 11);
@@ -219,16 +172,10 @@ namespace VoiceConf.Tests
         /// </summary>
         private void Receive(string sender, string channel, double frequency, int frames)
         {
+            int samples = ConfigManager.BufferSize / 2;
             for (int n = 0; n < frames; n++)
             {
-                byte[] pcm = new byte[ConfigManager.BufferSize];
-                for (int i = 0; i < pcm.Length / 2; i++)
-                {
-                    BitConverter.GetBytes((short)(9000 * Math.Sin(2 * Math.PI * frequency * (n * pcm.Length / 2 + i) / 16000))).CopyTo(pcm, 2 * i);
-                }
-                ContentsData contents = new ContentsData { mType = ContentsType.SOUND, mFormatterType = SoundFormatterType.PCM_UNCOMPRESSED, mReceivers = new[] { channel }, mSequenceNumber = n + 1 };
-                contents.SetBinary(pcm);
-                vm.processChat(new DataPacket { mSenderId = sender, mSenderIp = "127.0.0.1", mContentsData = contents });
+                vm.processChat(Voice(SoundFormatterType.PCM_UNCOMPRESSED, Bytes(Tone(frequency, 9000, samples, -n * samples)), n + 1, sender, channel));
                 Thread.Sleep(20);
             }
         }
@@ -237,26 +184,15 @@ namespace VoiceConf.Tests
         public void LinkBoxGetsKeepAlivesAndAudioAndItsAudioIsPlayed()
         {
             string linkBox = vm.getLinkBox2ndGenChannelName();
-            BlockingCollection<SimPacket> toBox = new BlockingCollection<SimPacket>();
             uint micVolume = engine.Config.ManikinMicVolume;
-            using (UdpClient box = new UdpClient())
+            using (UdpCatcher box = new UdpCatcher(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 11005)))
             {
-                box.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                box.Client.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 11005));
-                new Thread(() =>
+                Func<string, SimPacket> next = what =>
                 {
-                    try
-                    {
-                        IPEndPoint from = null;
-                        while (true)
-                        {
-                            toBox.Add(SimPacketSerialization.Deserialize(box.Receive(ref from)));
-                        }
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }) { IsBackground = true }.Start();
+                    byte[] datagram;
+                    Assert.True(box.Datagrams.TryTake(out datagram, 5000), "no " + what + " reached the link box");
+                    return SimPacketSerialization.Deserialize(datagram);
+                };
                 Attendee linkBoxAttendee = new Attendee("linkbox", 1, "Manikin", "127.0.0.2");
                 try
                 {
@@ -268,25 +204,21 @@ namespace VoiceConf.Tests
                     SimPacket keepAlive;
                     do
                     {
-                        Assert.True(toBox.TryTake(out keepAlive, 5000), "no keep-alive reached the link box");
+                        keepAlive = next("keep-alive");
                     }
                     while (keepAlive.micVolume != 5);
                     Assert.Empty(keepAlive.Payload);
 
-                    OpusEncoder encoder = new OpusEncoder(Application.VoIP, 16000, 1);
+                    OpusEncoder encoder = new OpusEncoder(Application.VoIP, Rate, 1);
                     int mark = engine.Played(Guid.Empty).Length;
                     for (uint n = 0; n < 40; n++)
                     {
-                        byte[] pcm = new byte[640];
-                        for (int i = 0; i < 320; i++)
-                        {
-                            BitConverter.GetBytes((short)(9000 * Math.Sin(2 * Math.PI * 500 * (n * 320 + i) / 16000))).CopyTo(pcm, 2 * i);
-                        }
+                        byte[] pcm = Bytes(Tone(500, 9000, 320, -(int)n * 320));
                         int encoded;
                         byte[] payload = encoder.Encode(pcm, pcm.Length, out encoded);
                         Array.Resize(ref payload, encoded);
                         byte[] packet = SimPacketSerialization.Serialize(new SimPacket(n, SimCodec.OPUS, payload));
-                        box.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, 11005));
+                        box.Udp.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, 11005));
                         Thread.Sleep(20);
                     }
                     Thread.Sleep(300);
@@ -299,7 +231,7 @@ namespace VoiceConf.Tests
                     SimPacket audio;
                     do
                     {
-                        Assert.True(toBox.TryTake(out audio, 5000), "no audio reached the link box");
+                        audio = next("audio");
                     }
                     while (audio.Payload.Length == 0);
                     Assert.Equal(SimCodec.OPUS, audio.Codec);
@@ -317,31 +249,13 @@ namespace VoiceConf.Tests
             }
         }
 
-        /// <summary>
-        /// A raw stereo 16-bit capture file of a tone at the engine's rate.
-        /// </summary>
-        public static string CaptureTone(double frequency, double seconds)
-        {
-            string path = Path.Combine(Path.GetTempPath(), "capture-" + Guid.NewGuid() + ".raw");
-            int count = (int)(16000 * seconds);
-            byte[] bytes = new byte[count * 4];
-            for (int i = 0; i < count; i++)
-            {
-                byte[] sample = BitConverter.GetBytes((short)(9000 * Math.Sin(2 * Math.PI * frequency * i / 16000)));
-                sample.CopyTo(bytes, 4 * i);
-                sample.CopyTo(bytes, 4 * i + 2);
-            }
-            File.WriteAllBytes(path, bytes);
-            return path;
-        }
-
         [Fact]
         public void RoutedChannelAndMicrophonePlayOnTheAudioRouteDevice()
         {
             Guid route = Guid.NewGuid();
             DeviceConf devices = vm.mAudioDeviceConfiguration;
             string routing = vm.getAudioRoutingChannelName();
-            string capture = CaptureTone(1000, 1);
+            string capture = WriteCapture(Tone(1000, 9000, Rate));
             try
             {
                 engine.Config.writeRegistry(ConfigManager.ENABLE_AUDIO_ROUTE_KEY, "TRUE");
@@ -453,7 +367,7 @@ namespace VoiceConf.Tests
         {
             const string InstructorKey = "Software\\Zalrevel Medical\\Zalrevel Instructor Application";
             vm.setActiveChannel("TxCh");
-            using (ChatListener listener = new ChatListener(vm))
+            using (ChatCatcher listener = new ChatCatcher(vm))
             {
                 try
                 {
@@ -464,7 +378,7 @@ namespace VoiceConf.Tests
                     vm.startRecording(true, false, false);
                     Thread.Sleep(600);
                     vm.stopRecording(true, false, false);
-                    short[] sent = listener.Packets.ToArray().Where(p => p.mContentsData.mReceivers[0] == "TxCh")
+                    short[] sent = listener.Packets().Where(p => p.mContentsData.mReceivers[0] == "TxCh")
                         .SelectMany(p => Samples(p.mContentsData.GetBinary())).ToArray();
                     Assert.True(ToneStretches(sent, 1000) >= 5, "the test tone was not sent");
                 }

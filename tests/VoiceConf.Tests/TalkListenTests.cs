@@ -1,15 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
 using NetDataLib;
 using VoiceConfTypes;
 using Xunit;
+using static VoiceConf.Tests.EngineAudio;
 
 namespace VoiceConf.Tests
 {
@@ -44,57 +42,21 @@ namespace VoiceConf.Tests
         private List<short[]> Talk(int milliseconds)
         {
             VoiceManager vm = engine.Vm;
-            short[] stereo = new short[2 * 16000];
-            for (int i = 0; i < 16000; i++)
-            {
-                stereo[2 * i] = stereo[2 * i + 1] = (short)Math.Round(4000 + 3000 * Math.Sin(2 * Math.PI * 1000 * i / 16000));
-            }
-            byte[] bytes = new byte[stereo.Length * 2];
-            Buffer.BlockCopy(stereo, 0, bytes, 0, bytes.Length);
-            string capture = Path.Combine(engine.PlaybackDir, "talk-capture.raw");
-            File.WriteAllBytes(capture, bytes);
-
+            short[] capture = Tone(1000, 3000, Rate).Select(s => (short)(4000 + s)).ToArray();
             object recorder = typeof(VoiceManager).GetField("recorder", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(vm);
             SoundFormatterType codec = (SoundFormatterType)recorder.GetType().GetMethod("GetActiveCodec").Invoke(recorder, null);
-            string oldCapture = Environment.GetEnvironmentVariable("VOICECONF_CAPTURE_FILE");
-            List<short[]> frames = new List<short[]>();
-            using (UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.7"), 0)))
+            List<DataPacket> sent;
+            vm.SetCodec(SoundFormatterType.PCM_UNCOMPRESSED);
+            try
             {
-                string uri = "udp://127.0.0.7:" + ((IPEndPoint)udp.Client.LocalEndPoint).Port + "/";
-                try
-                {
-                    Environment.SetEnvironmentVariable("VOICECONF_CAPTURE_FILE", capture);
-                    vm.SetCodec(SoundFormatterType.PCM_UNCOMPRESSED);
-                    vm.addSendJob(uri, false);
-                    vm.startRecording(true, false, false);
-                    Thread.Sleep(milliseconds);
-                }
-                finally
-                {
-                    vm.stopRecording(true, false, false);
-                    ServerFacade.sGet().DeleteFromSendJob("VChatChannel", uri);
-                    vm.SetCodec(codec);
-                    Environment.SetEnvironmentVariable("VOICECONF_CAPTURE_FILE", oldCapture);
-                }
-                udp.Client.ReceiveTimeout = 500;
-                IPEndPoint from = null;
-                try
-                {
-                    while (true)
-                    {
-                        ContentsData contents = DataSerialization.DeserializePacket(udp.Receive(ref from)).mContentsData;
-                        Assert.Equal(SoundFormatterType.PCM_UNCOMPRESSED, contents.mFormatterType);
-                        byte[] pcm = contents.GetBinary();
-                        short[] frame = new short[pcm.Length / 2];
-                        Buffer.BlockCopy(pcm, 0, frame, 0, pcm.Length);
-                        frames.Add(frame);
-                    }
-                }
-                catch (SocketException)
-                {
-                }
+                sent = EngineAudio.Talk(vm, capture, milliseconds);
             }
-            return frames;
+            finally
+            {
+                vm.SetCodec(codec);
+            }
+            Assert.All(sent, p => Assert.Equal(SoundFormatterType.PCM_UNCOMPRESSED, p.mContentsData.mFormatterType));
+            return sent.Select(p => Samples(p.mContentsData.GetBinary())).ToList();
         }
 
         [Fact]
@@ -177,15 +139,6 @@ namespace VoiceConf.Tests
             return Enumerable.Repeat((short)value, Frame).ToArray();
         }
 
-        private static DataPacket Voice(string sender, int seq, short[] samples)
-        {
-            ContentsData contents = new ContentsData { mType = ContentsType.SOUND, mFormatterType = SoundFormatterType.PCM_UNCOMPRESSED, mReceivers = new[] { Channel }, mSequenceNumber = seq };
-            byte[] bytes = new byte[samples.Length * 2];
-            Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
-            contents.SetBinary(bytes);
-            return new DataPacket { mSenderId = sender, mSenderIp = "127.0.0.9", mContentsData = contents };
-        }
-
         /// <summary>
         /// Sends a silent lead frame (sequence number 1) from a new sender, so that its jitter
         /// buffer plays it and prefetches again, then the given frames in the given order. Returns
@@ -198,12 +151,12 @@ namespace VoiceConf.Tests
             vm.setChannelData(Channel, 1);
             try
             {
-                vm.processChat(Voice(sender, 1, Flat(0)));
+                vm.processChat(Voice(SoundFormatterType.PCM_UNCOMPRESSED, Bytes(Flat(0)), 1, sender, Channel));
                 Thread.Sleep(200);
                 int start = engine.Played(Guid.Empty).Length;
                 foreach ((int seq, short[] samples) in frames)
                 {
-                    vm.processChat(Voice(sender, seq, samples));
+                    vm.processChat(Voice(SoundFormatterType.PCM_UNCOMPRESSED, Bytes(samples), seq, sender, Channel));
                 }
                 short[] played = new short[0];
                 int first = -1;
