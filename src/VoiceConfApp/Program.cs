@@ -71,7 +71,6 @@ namespace VoiceConfApp
 
             vm.setChannelData(channel, 1);
             vm.addChannel(channel, new Dictionary<string, Attendee>(StringComparer.OrdinalIgnoreCase));
-            vm.setActiveChannel(channel);
             log.reportTrace("Joined channel " + channel);
 
             foreach (string peer in args.Skip(1))
@@ -79,7 +78,12 @@ namespace VoiceConfApp
                 vm.RequestManualConnection(peer, (host, ip) => log.reportTrace("Manual connection to " + host + " at " + ip));
             }
 
-            talk.MouseDown += (s, e) => vm.startRecording(true, false, false);
+            // The recorder clears the active channel when a talk spurt ends, so each press sets it.
+            talk.MouseDown += (s, e) =>
+            {
+                vm.setActiveChannel(channel);
+                vm.startRecording(true, false, false);
+            };
             talk.MouseUp += (s, e) => vm.stopRecording(true, false, false);
             form.FormClosed += (s, e) =>
             {
