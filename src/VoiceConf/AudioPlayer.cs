@@ -37,7 +37,9 @@ namespace VoiceConf
         private readonly string channel;
         private readonly byte[] wavData;
         private int position;
-        private long sequenceNumber;
+        // Shared by every file of a run: the player keeps this sender's buffer, which drops
+        // frames numbered below those it has played.
+        private static long sequenceNumber;
         private bool paused;
         private bool stopped;
 

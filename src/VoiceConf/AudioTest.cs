@@ -18,7 +18,9 @@ namespace VoiceConf
         private readonly int bufferSize;
         private byte[] testData;
         private int position;
-        private long sequenceNumber;
+        // Goes on across ResetAudioDevices, which makes a new feed: the player keeps this
+        // sender's buffer, which drops frames numbered below those it has played.
+        private static long sequenceNumber;
 
         public AudioTest(PlaySnd owner, int bufferSize)
         {

@@ -80,26 +80,31 @@ namespace VoiceConf.Tests
         }
 
         [Fact]
-        public void WavFilePlaysOnTheMainOutputUntilItFinishes()
+        public void WavFilesPlayOneAfterTheOtherOnTheMainOutputUntilEachFinishes()
         {
-            string wav = WriteTone(700, 0.6);
-            int mark = engine.Played(Guid.Empty).Length;
+            string[] wavs = { WriteTone(700, 0.6), WriteTone(900, 0.6) };
             bool finished = false;
             PlaySnd.SamplePlayFinishedHandler onFinished = sender => finished = true;
             vm.player.PlayFinished += onFinished;
             try
             {
-                long length;
-                vm.player.PlayAudioFile(wav, AudioPlayerChannel.MAIN_OUTPUT, 0, out length);
-                Assert.Equal(600, length);
-                WaitFor(() => finished, "the player did not finish");
-                Thread.Sleep(400);
-                Assert.InRange(ToneStretches(PlayedSince(mark), 700), 8, 12);
+                // The second file comes right after the first, within the player's pause detection.
+                foreach (string wav in wavs)
+                {
+                    int mark = engine.Played(Guid.Empty).Length;
+                    finished = false;
+                    long length;
+                    vm.player.PlayAudioFile(wav, AudioPlayerChannel.MAIN_OUTPUT, 0, out length);
+                    Assert.Equal(600, length);
+                    WaitFor(() => finished, "the player did not finish");
+                    Thread.Sleep(400);
+                    Assert.InRange(ToneStretches(PlayedSince(mark), wav == wavs[0] ? 700 : 900), 8, 12);
+                }
             }
             finally
             {
                 vm.player.PlayFinished -= onFinished;
-                File.Delete(wav);
+                Array.ForEach(wavs, File.Delete);
             }
         }
 
@@ -115,6 +120,10 @@ namespace VoiceConf.Tests
                 int mark = engine.Played(Guid.Empty).Length;
                 Thread.Sleep(1000);
                 Assert.True(ToneStretches(PlayedSince(mark), 400) >= 10, "the test file was not played");
+                vm.ResetAudioDevices();
+                mark = engine.Played(Guid.Empty).Length;
+                Thread.Sleep(1000);
+                Assert.True(ToneStretches(PlayedSince(mark), 400) >= 10, "the feed after a reset was not played");
                 File.Delete(wav);
                 Thread.Sleep(500);
                 mark = engine.Played(Guid.Empty).Length;
