@@ -82,23 +82,24 @@ namespace VoiceConf.Tests
         [Fact]
         public void WavFilesPlayOneAfterTheOtherOnTheMainOutputUntilEachFinishes()
         {
-            string[] wavs = { WriteTone(700, 0.6), WriteTone(900, 0.6) };
+            int[] frequencies = { 700, 900 };
+            string[] wavs = frequencies.Select(frequency => WriteTone(frequency, 0.6)).ToArray();
             bool finished = false;
             PlaySnd.SamplePlayFinishedHandler onFinished = sender => finished = true;
             vm.player.PlayFinished += onFinished;
             try
             {
                 // The second file comes right after the first, within the player's pause detection.
-                foreach (string wav in wavs)
+                for (int i = 0; i < wavs.Length; i++)
                 {
                     int mark = engine.Played(Guid.Empty).Length;
                     finished = false;
                     long length;
-                    vm.player.PlayAudioFile(wav, AudioPlayerChannel.MAIN_OUTPUT, 0, out length);
+                    vm.player.PlayAudioFile(wavs[i], AudioPlayerChannel.MAIN_OUTPUT, 0, out length);
                     Assert.Equal(600, length);
                     WaitFor(() => finished, "the player did not finish");
                     Thread.Sleep(400);
-                    Assert.InRange(ToneStretches(PlayedSince(mark), wav == wavs[0] ? 700 : 900), 8, 12);
+                    Assert.InRange(ToneStretches(PlayedSince(mark), frequencies[i]), 8, 12);
                 }
             }
             finally
