@@ -2,6 +2,7 @@ using NetDataLib;
 using OpusDotNet;
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using WaveLib;
@@ -85,7 +86,7 @@ namespace VoiceConf
         private object audioPlayerLock = new object();
         private bool rxNoFramePacketsReceived;
         private long lastPacketId;
-        private Dictionary<string, SoundFilter> soundFilters = new Dictionary<string, SoundFilter>(StringComparer.OrdinalIgnoreCase);
+        private ConcurrentDictionary<string, SoundFilter> soundFilters = new ConcurrentDictionary<string, SoundFilter>(StringComparer.OrdinalIgnoreCase);
         private DateTime lastPlayTime = DateTime.Now;
         private DateTime lastPlayLockTime = DateTime.Now;
         private DateTime lastAddDataTime = DateTime.Now;
@@ -122,11 +123,12 @@ namespace VoiceConf
         /// Places one notification at the last byte of each chunk, all signalling one shared event,
         /// so the waiting thread wakes each time playback crosses a chunk end. With PLAYBUFFERSIZE
         /// 640 the offsets are 639, 1279, 1919 and 2559. This array replaces the one sized
-        /// bufferPositions + 1.
+        /// bufferPositions + 1. The event is kept across device changes, so a thread waiting on it
+        /// wakes when the new buffer plays.
         /// </summary>
         public void setNotifications()
         {
-            notificationEvent = new AutoResetEvent(false);
+            if (notificationEvent == null) notificationEvent = new AutoResetEvent(false);
             positionNotify = new NotificationPosition[bufferPositions];
             for (int i = 0; i < bufferPositions; i++)
             {
@@ -154,7 +156,7 @@ namespace VoiceConf
         {
             if (ConfigManager.logAudioRouting)
                 ClientWarningManager.get().reportTrace("setNotificationsAudioRoute");
-            audioRouteNotificationEvent = new AutoResetEvent(false);
+            if (audioRouteNotificationEvent == null) audioRouteNotificationEvent = new AutoResetEvent(false);
             audioRoutePositionNotify = new NotificationPosition[bufferPositions];
             for (int i = 0; i < bufferPositions; i++)
             {
@@ -351,7 +353,8 @@ namespace VoiceConf
                         Thread.Sleep(500);
                         return;
                     }
-                    // The wait has no timeout, so a stopped buffer leaves the caller blocked here.
+                    // The wait has no timeout, so a stopped buffer leaves the caller blocked here
+                    // until a buffer plays again.
                     notificationEvent.WaitOne(-1, true);
                     playStats.plackbackDriverCount++;
                     Play();
@@ -660,7 +663,7 @@ namespace VoiceConf
                         // fade is still running after the local buffer's step.
                         if (lastBufferWasReplayOrSilent)
                         {
-                            if (!soundFilters.ContainsKey("lastWasReplay")) soundFilters.Add("lastWasReplay", new SoundFilter("lastWasReplay"));
+                            if (!soundFilters.ContainsKey("lastWasReplay")) soundFilters.TryAdd("lastWasReplay", new SoundFilter("lastWasReplay"));
                             this.soundFilters.TryGetValue("lastWasReplay", out SoundFilter f);
                             if (!f.fadingSound)
                                 f.initFadeSound();
@@ -701,7 +704,7 @@ namespace VoiceConf
                         // counter to zero.
                         if (nofReplayLastBuffer++ < ConfigManager.maxUnderrunReplays)
                         {
-                            if (!soundFilters.ContainsKey("underrun")) soundFilters.Add("underrun", new SoundFilter("underrun"));
+                            if (!soundFilters.ContainsKey("underrun")) soundFilters.TryAdd("underrun", new SoundFilter("underrun"));
                             this.soundFilters.TryGetValue("underrun", out SoundFilter f);
                             // The result replaces lastAudioBuffer, so each further replay applies
                             // reverseBuffer to the previous replay's output, not to the last real
@@ -850,7 +853,7 @@ namespace VoiceConf
                 playStats.dataReceived++;
 
                 // Add new sound filter
-                if (!soundFilters.ContainsKey(channel + attendeeId)) soundFilters.Add(channel + attendeeId, new SoundFilter(channel + attendeeId));
+                if (!soundFilters.ContainsKey(channel + attendeeId)) soundFilters.TryAdd(channel + attendeeId, new SoundFilter(channel + attendeeId));
 
                 if (receivedBytes.Length != 0)
                     AddData(receivedBytes, attendeeId, seqNo, channel, format, playSilence);
@@ -876,7 +879,7 @@ namespace VoiceConf
                 playStats.dataReceived++;
 
                 // Add new sound filter
-                if (!soundFilters.ContainsKey(channel + attendeeId)) soundFilters.Add(channel + attendeeId, new SoundFilter(channel + attendeeId));
+                if (!soundFilters.ContainsKey(channel + attendeeId)) soundFilters.TryAdd(channel + attendeeId, new SoundFilter(channel + attendeeId));
 
                 SoundFilter currentSoundFilter = getSoundFilter(channel, attendeeId);
 
@@ -979,7 +982,7 @@ namespace VoiceConf
         {
             if(! soundFilters.ContainsKey(channel + senderId))
             {
-                soundFilters.Add(channel + senderId, new SoundFilter(channel + senderId));
+                soundFilters.TryAdd(channel + senderId, new SoundFilter(channel + senderId));
             }
 
             SoundFilter ret;
@@ -1421,6 +1424,9 @@ namespace VoiceConf
             lock (audioRouteMicQueueLock)
             {
                 audioRouteMicQueue.Clear();
+            }
+            lock (audioRouteUDPQueueLock)
+            {
                 audioRouteUDPQueue.Clear();
             }
             
@@ -1761,9 +1767,12 @@ namespace VoiceConf
             playStats.skippedPackage = 0;
             playStats.packageRepeated = 0;
 
-            foreach (SoundBuffer buf in listOfUsers)
+            lock (listOfUsers)
             {
-                resetPlaybackCountersForOneSender(buf);
+                foreach (SoundBuffer buf in listOfUsers)
+                {
+                    resetPlaybackCountersForOneSender(buf);
+                }
             }
         }
         
@@ -1858,10 +1867,13 @@ namespace VoiceConf
 		public List<PlayStatisticsInfo> getPlayStatList()
 		{
 			var lst = new List<PlayStatisticsInfo>();
-			foreach (SoundBuffer item in this.listOfUsers)
+			lock (listOfUsers)
 			{
-				var inf = item.getPlayStats;
-				lst.Add(inf);
+				foreach (SoundBuffer item in this.listOfUsers)
+				{
+					var inf = item.getPlayStats;
+					lst.Add(inf);
+				}
 			}
 
 			return lst;
@@ -1870,10 +1882,13 @@ namespace VoiceConf
         public List<string> getSenderIdList()
         {
             var lst = new List<string>();
-            foreach (SoundBuffer item in this.listOfUsers)
+            lock (listOfUsers)
             {
-                var inf = item.senderId;
-                lst.Add(inf);
+                foreach (SoundBuffer item in this.listOfUsers)
+                {
+                    var inf = item.senderId;
+                    lst.Add(inf);
+                }
             }
 
             return lst;
@@ -1940,7 +1955,7 @@ namespace VoiceConf
 						var minLen = Math.Min(fifoData.Length, byteVector.Length);
 						for (int j = 0; j < minLen; j += 2)
 						{
-							BitConverter.GetBytes((short)(BitConverter.ToInt16(byteVector, j) + BitConverter.ToInt16(fifoData, j))).CopyTo(byteVector, j);
+							BitConverter.GetBytes((short)Math.Max(short.MinValue, Math.Min(short.MaxValue, BitConverter.ToInt16(byteVector, j) + BitConverter.ToInt16(fifoData, j)))).CopyTo(byteVector, j);
 						}
 					}
 				}

@@ -173,7 +173,7 @@ namespace VoiceConf
           TimeSpan interval = DateTime.Now - lastPacketIntoJbTime;
 
           // Check for pause and reset all at matching client if a pause was detected
-          if (interval.Seconds > ConfigManager.talksproutEndDetectionTime)
+          if (interval.TotalSeconds > ConfigManager.talksproutEndDetectionTime)
           {
             if (ConfigManager.logRxAddDataToBuf)
             {
@@ -305,20 +305,19 @@ namespace VoiceConf
                 // Using highest PCM amplitude in frame as calc factor, looks ok, seems to sort out frames for speakers pauses but there are transients also dedicated as silence
                 int maxVal = 0;
                 // Each sample is built from two bytes, low byte first, and the cast to Int16 makes
-                // it signed before Math.Abs. An odd length would read one byte past the end here,
-                // and the exception handler would then drop the frame.
-                for (int i = 0; i < data.Length; i += 2)
+                // it signed before Math.Abs. The odd last byte of an odd length is not a sample.
+                for (int i = 0; i + 1 < data.Length; i += 2)
                 {
-                  int curVal = Math.Abs((Int16)((data[i + 1] << 8) | (data[i])));
+                  int curVal = Math.Abs((int)(Int16)((data[i + 1] << 8) | (data[i])));
                   if (curVal > maxVal)
                     maxVal = curVal;
                 }
 
                 int meanVal = 0;
                 int sumVal = 0;
-                for (int i = 0; i < data.Length; i += 2)
+                for (int i = 0; i + 1 < data.Length; i += 2)
                 {
-                  int curVal = Math.Abs((Int16)((data[i + 1] << 8) | (data[i])));
+                  int curVal = Math.Abs((int)(Int16)((data[i + 1] << 8) | (data[i])));
                   sumVal += curVal;
                 }
                 // This divides by the sample count, so an empty or one-byte frame throws
@@ -584,18 +583,18 @@ namespace VoiceConf
 
                       // Using highest PCM amplitude in frame as calc factor, seems to sort out frames for speakers pauses but Silence can also be "transient" for that logic
                       int maxVal = 0;
-                      for (int i = 0; i < data.Length; i += 2)
+                      for (int i = 0; i + 1 < data.Length; i += 2)
                       {
-                        int curVal = Math.Abs((Int16)((data[i + 1] << 8) | (data[i])));
+                        int curVal = Math.Abs((int)(Int16)((data[i + 1] << 8) | (data[i])));
                         if (curVal > maxVal)
                           maxVal = curVal;
                       }
 
                       int meanVal = 0;
                       int sumVal = 0;
-                      for (int i = 0; i < data.Length; i += 2)
+                      for (int i = 0; i + 1 < data.Length; i += 2)
                       {
-                        int curVal = Math.Abs((Int16)((data[i + 1] << 8) | (data[i])));
+                        int curVal = Math.Abs((int)(Int16)((data[i + 1] << 8) | (data[i])));
                         sumVal += curVal;
                       }
                       meanVal = sumVal / (data.Length / 2);

@@ -221,13 +221,15 @@ namespace VoiceConf.Tests
             {
                 ConfigManager.reorderCompressedFrames = reorderCompressedFrames;
                 byte[] pcm = Bytes(Tone(1000, 8000, Frame));
+                // The frames are sent at the player's pace, so that no underrun replay is heard.
+                System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
                 for (int n = 1; n <= 50; n++)
                 {
                     byte[] opus = encoder.Encode(pcm, pcm.Length, out int length);
                     Array.Resize(ref opus, length);
                     DataPacket packet = Voice(SoundFormatterType.OPUS, opus, n, "fadepeer" + reorderCompressedFrames, "FadeCh");
                     engine.Vm.player.OnWriteBuffer(packet, "FadeCh", n <= 10);
-                    Thread.Sleep(20);
+                    Thread.Sleep((int)Math.Max(0, n * 20 - watch.ElapsedMilliseconds));
                 }
                 // The 40 sounding frames, the first 25 of them fading in, are all heard: counted in
                 // pieces of two periods of the tone that are not silent.

@@ -220,6 +220,21 @@ namespace VoiceConf.Tests
         }
 
         [Fact]
+        public void SenderRestartingItsNumberingAfterAPauseIsPlayed()
+        {
+            Listen("listen-pause", new[] { 2000, 3000, 4000, 4000, 0 }, (2, Flat(2000)), (3, Flat(3000)), (4, Flat(4000)));
+            // The sender's last frame is set back by a pause of a bit over a minute.
+            foreach (object buffer in (System.Collections.IEnumerable)typeof(PlaySnd).GetField("listOfUsers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine.Vm.player))
+            {
+                if (((string)buffer.GetType().GetProperty("senderId").GetValue(buffer)).StartsWith("listen-pause"))
+                {
+                    buffer.GetType().GetField("lastPacketIntoJbTime").SetValue(buffer, DateTime.Now.AddSeconds(-62));
+                }
+            }
+            Assert.Contains(6000, Levels(Play("listen-pause0", 5, (2, Flat(5000)), (3, Flat(6000)), (4, Flat(7000)))));
+        }
+
+        [Fact]
         public void LostFramesAreConcealedByRepeatThenSilence()
         {
             int oldRepeats = ConfigManager.compensateByRepeatNos;
@@ -254,6 +269,28 @@ namespace VoiceConf.Tests
             {
                 vm.SetChannelVolume(Channel, 1f);
                 vm.removePrivateChannel(Channel, -1);
+            }
+        }
+
+        [Fact]
+        public void PlayoutGoesOnAfterOutputDeviceChangesWhileTalking()
+        {
+            VoiceManager vm = engine.Vm;
+            vm.startRecording(true, false, false);
+            try
+            {
+                // While talking, the recorder's thread waits for the player's notifications; a
+                // change may come at any point of that wait.
+                for (int i = 0; i < 40; i++)
+                {
+                    vm.outputDeviceChanged(vm.getDeviceConfiguration().outputDevice);
+                    Thread.Sleep(7 + i);
+                }
+                Listen("listen-device", new[] { 2000, 3000, 4000, 4000, 0 }, (2, Flat(2000)), (3, Flat(3000)), (4, Flat(4000)));
+            }
+            finally
+            {
+                vm.stopRecording(true, false, false);
             }
         }
 
