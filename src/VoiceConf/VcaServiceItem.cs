@@ -130,8 +130,8 @@ namespace VoiceConf
 
                
                 int numOfConnectBack = 0;
-                // Unlike channels, callbacks are appended to the existing list without clearing,
-                // so parsing twice can add duplicates.
+                // Callbacks are replaced like channels, so parsing twice adds no duplicates.
+                connectBackTo.Clear();
                 if (recordList.TryGetValue("cr_cnt", out numStr) && int.TryParse(numStr, out numOfConnectBack))
                 {
                     for (int i = 0; i < numOfConnectBack; i++)

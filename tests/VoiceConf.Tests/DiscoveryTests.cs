@@ -81,6 +81,21 @@ namespace VoiceConf.Tests
         }
 
         [Fact]
+        public void ReannouncedRecordsReplaceTheConnectBackIds()
+        {
+            VcaServiceItem announced = new VcaServiceItem { Sender = "host-c", VcaType = "Manikin" };
+            announced.AddConnectBack("10.0.0.1");
+            announced.AddConnectBack("10.0.0.2");
+            VcaServiceItem seen = new VcaServiceItem();
+            seen.Records = announced.Records;
+            announced.RemoveConnectBack("10.0.0.2");
+            seen.Records = announced.Records;
+            Assert.Equal(new[] { "10.0.0.1" }, seen.ConnectBackTo);
+            seen.RemoveConnectBack("10.0.0.1");
+            Assert.Empty(seen.ConnectBackTo);
+        }
+
+        [Fact]
         public void UnPublishRaisesRemovedServiceBeforeTheServiceWouldExpire()
         {
             mDNSPublisher publisher = new mDNSPublisher(mZalrevelDNSTypes._vca, null, 80);
