@@ -30,9 +30,8 @@ namespace VoiceConf
                 for (int i = 0; i < dwNumberOfItems; i++)
                 {
                     // Each element is 284 bytes: a 16-byte GUID, 256 bytes of description (128
-                    // UTF-16 chars) and a 4-byte state, starting after the 8-byte header. The
-                    // ToInt32 arithmetic truncates addresses in a 64-bit process.
-                    IntPtr pItemList = new IntPtr(pList.ToInt32() + i * (284));    // We're going to copy 284 byte chunks to this struct, but we have to copy each element so that the struct's pointer points to the right place.
+                    // UTF-16 chars) and a 4-byte state, starting after the 8-byte header.
+                    IntPtr pItemList = IntPtr.Add(pList, i * (284));    // We're going to copy 284 byte chunks to this struct, but we have to copy each element so that the struct's pointer points to the right place.
                     WLAN_INTERFACE_INFO wii = new WLAN_INTERFACE_INFO();
                     byte[] byGuid = new byte[16];
 
@@ -45,10 +44,10 @@ namespace VoiceConf
                     }
 
                     wii.InterfaceGuid = new Guid(byGuid);
-                    wii.InterfacePtr = new IntPtr(pItemList.ToInt32() + 8);
+                    wii.InterfacePtr = IntPtr.Add(pItemList, 8);
                     // The description is at element offset 24 (8 header + 16 GUID) and is read as
                     // a fixed 256 UTF-16 chars. Trailing NULs are stripped.
-                    wii.strInterfaceDescription = Marshal.PtrToStringUni(new System.IntPtr(pItemList.ToInt32() + 24), 256).Replace("\0", "");   // unicode converts hex "00" muncho to "hex 3F3F". For some reason, we need to strip this back into a utf "0" String.
+                    wii.strInterfaceDescription = Marshal.PtrToStringUni(IntPtr.Add(pItemList, 24), 256).Replace("\0", "");   // unicode converts hex "00" muncho to "hex 3F3F". For some reason, we need to strip this back into a utf "0" String.
                     InterfaceInfo[i] = wii;
                 }   //End For Loop 
             }   // End Constructor  
@@ -265,8 +264,7 @@ namespace VoiceConf
 
                         try
                         {
-                            // This buffer comes from AllocHGlobal but is released with
-                            // WlanFreeMemory.
+                            // This buffer comes from AllocHGlobal, so FreeHGlobal releases it.
                             phyPowerPtr = Marshal.AllocHGlobal(4);
                             Marshal.WriteInt32(phyPowerPtr, radioState);
                             returned = WlanSetInterface(clientHandle,
@@ -278,7 +276,7 @@ namespace VoiceConf
                         }
                         finally
                         {
-                            WlanFreeMemory(phyPowerPtr);
+                            Marshal.FreeHGlobal(phyPowerPtr);
                         }
                         if (returned == 0)
                             return 1;
@@ -338,7 +336,7 @@ namespace VoiceConf
                         }
                         finally
                         {
-                            WlanFreeMemory(phyPowerPtr);
+                            Marshal.FreeHGlobal(phyPowerPtr);
                         }
                         if (returned == 0)
                             return 1;
