@@ -1492,9 +1492,10 @@ namespace VoiceConf
 		public string readRegistry(string key)
 		{
 			string value = null;
+			RegistryKey regKey = null;
 			try
 			{
-				RegistryKey regKey = Registry.CurrentUser.OpenSubKey(VCA_REG_KEY);
+				regKey = Registry.CurrentUser.OpenSubKey(VCA_REG_KEY);
 				if (regKey == null || regKey.GetValue(key) == null)
 				{
 					return value;
@@ -1503,10 +1504,14 @@ namespace VoiceConf
 				{
 					value = regKey.GetValue(key, 0).ToString();
 				}
-				regKey.Close();
 			}
 			catch (Exception)
 			{
+			}
+			finally
+			{
+				if (regKey != null)
+					regKey.Close();
 			}
 			return value;
 		}

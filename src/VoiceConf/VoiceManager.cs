@@ -2996,6 +2996,7 @@ namespace VoiceConf
         public void OnSessionReady()
         {
             if (configMngr != null && mConnectedClients != null)
+            using (Aldetra.Threading.TimedLock.Lock(mConnectedClients))
             {
                 foreach (KeyValuePair<string, ClientInfo> client in mConnectedClients)
                 {

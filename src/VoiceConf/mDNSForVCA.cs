@@ -12,6 +12,7 @@ namespace VoiceConf
     public class mDNSForVCA : IDisposable
     {
         private static mDNSForVCA mInstance = null;
+        private static readonly object sInstanceLock = new object();
         private mDNSPublisher publisher;
         private IMDNSService discovery;
         bool isDisposed = false;
@@ -21,16 +22,19 @@ namespace VoiceConf
         VcaServiceItem _localService = new VcaServiceItem();
 
         /// <summary>
-        /// The lazy creation has no lock, so a first call from two threads at once can build two
-        /// instances.
+        /// The lazy creation is locked, so a first call from two threads at once builds one
+        /// instance.
         /// </summary>
         public static mDNSForVCA get()
         {
+            lock (sInstanceLock)
+            {
 			if (mInstance == null)
 			{
 				mInstance = new mDNSForVCA();
 			}
             return mInstance;
+            }
         }
 
         public event Action<string> TraceAdded;
