@@ -161,9 +161,9 @@ namespace VoiceConf
                 {
 
                     // Length in ms is bytes * 1000 / bytes per second, for example 64000 * 1000 /
-                    // 32000 = 2000 ms. The int product overflows beyond about 2.1 million bytes,
-                    // roughly 67 s at 32000 B/s.
-                    soundlength = ((wavBytes.Length * 1000) / waveFormat.AverageBytesPerSecond);
+                    // 32000 = 2000 ms. The product is taken as long, since as int it overflows
+                    // beyond about 2.1 million bytes, roughly 67 s at 32000 B/s.
+                    soundlength = (((long)wavBytes.Length * 1000) / waveFormat.AverageBytesPerSecond);
                     // Check for offset outside of current file
                     if (offsetMs >= soundlength)
                     {
@@ -171,8 +171,9 @@ namespace VoiceConf
                         return PlayResult.OffsetOutsideRange;
                     }
                     // For example, 32000 * 1500 / 1000 = 48000 bytes. With mono 16-bit data this
-                    // is always even, so it stays on a sample boundary.
-                    int offsetBytes = ((waveFormat.AverageBytesPerSecond * offsetMs) / 1000);
+                    // is always even, so it stays on a sample boundary. The product is taken as long
+                    // for offsets beyond about 67 s.
+                    int offsetBytes = (int)(((long)waveFormat.AverageBytesPerSecond * offsetMs) / 1000);
                     byteCount = offsetBytes;
                     isPlaying = true;
                     repeat = false;
@@ -525,9 +526,9 @@ namespace VoiceConf
         public static string GetConvertedVersion(string filename, bool forceNew = false)
         {
             string folder = GetConvertedAudioFolderPath();
-            // The cache is keyed only by the base file name. Sources with the same name in
-            // different folders, or with different extensions, share one cached file.
-            string outputFile = folder + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(filename) + ".wav";
+            // The cache is keyed by the base file name and a hash of the full path, so sources with
+            // the same name in different folders, or with different extensions, are cached apart.
+            string outputFile = folder + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(filename) + "_" + Path.GetFullPath(filename).GetHashCode().ToString("X8") + ".wav";
 
             if(forceNew || !File.Exists(outputFile))
             {
@@ -554,7 +555,7 @@ namespace VoiceConf
             }
 
             string folder = GetConvertedAudioFolderPath();
-            string outputFile = Path.Combine(folder, Path.GetFileNameWithoutExtension(filename) + ".wav");
+            string outputFile = Path.Combine(folder, Path.GetFileNameWithoutExtension(filename) + "_" + Path.GetFullPath(filename).GetHashCode().ToString("X8") + ".wav");
 
 
             if (!Directory.Exists(folder))

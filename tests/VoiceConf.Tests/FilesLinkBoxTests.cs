@@ -138,11 +138,25 @@ namespace VoiceConf.Tests
             }
         }
 
-        [Fact]
-        public void WavPlaysOnceOnTheLinkBoxChannelThenTheChannelIsRestored()
+        /// <summary>
+        /// Each case sends half a second of the file's tone: a short file from its start, a file
+        /// longer than 67 s from 500 ms before its end, and a file whose name is already in the
+        /// conversion cache, put there from another folder.
+        /// </summary>
+        [Theory]
+        [InlineData(0.5, 0, false)]
+        [InlineData(70, 69500, false)]
+        [InlineData(0.5, 0, true)]
+        public void WavPlaysOnceOnTheLinkBoxChannelThenTheChannelIsRestored(double seconds, int offsetMs, bool namesakeCached)
         {
             string linkBox = vm.getLinkBox2ndGenChannelName();
-            string wav = WriteTone(600, 0.5);
+            string wav = WriteTone(600, seconds);
+            string cached = Path.Combine(WavHandler.GetConvertedAudioFolderPath(), Path.GetFileName(wav));
+            if (namesakeCached)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(cached));
+                File.Move(WriteTone(400, seconds), cached);
+            }
             bool finished = false;
             VoiceManager.PlayFinishedHandler onFinished = sender => finished = true;
             long length;
@@ -156,8 +170,8 @@ namespace VoiceConf.Tests
             {
                 try
                 {
-                    Assert.Equal(PlayResult.Success, vm.PlayFileOnceOnLinkBoxChannel(wav, 0, out length));
-                    Assert.Equal(500, length);
+                    Assert.Equal(PlayResult.Success, vm.PlayFileOnceOnLinkBoxChannel(wav, offsetMs, out length));
+                    Assert.Equal((long)(seconds * 1000), length);
                     Assert.Equal(linkBox, vm.getActiveChannel());
                     WaitFor(() => finished, "PlayFinished was not raised");
                     WaitFor(() => vm.getActiveChannel() == "PreviousCh", "the previous channel was not restored");
@@ -173,6 +187,7 @@ namespace VoiceConf.Tests
                     vm.removePrivateChannel(linkBox, -1);
                     vm.setActiveChannel(null);
                     File.Delete(wav);
+                    File.Delete(cached);
                 }
             }
         }
