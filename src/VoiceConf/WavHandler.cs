@@ -17,8 +17,8 @@ namespace VoiceConf
     public class WavHandler
     {
         /// <summary>
-        /// Format, file name and sample buffer are shared between playback setup, mixing and the
-        /// save thread, so each new load or save replaces what the others see.
+        /// Format, file name and sample buffer are shared between playback setup and mixing, so
+        /// each new load replaces what mixing sees. A save hands its own to the save thread.
         /// </summary>
         private WaveFormat waveFormat;
         private string fileName;
@@ -74,7 +74,10 @@ namespace VoiceConf
                 if (File.Exists(fullFileName))
                 {
                     fs = new FileStream(fullFileName, FileMode.Open, FileAccess.Read);
-                    loadWavFile(fs, out waveFormat, out wavBytes);
+                    lock (threadLock)
+                    {
+                        loadWavFile(fs, out waveFormat, out wavBytes);
+                    }
                     // loadWavFile always resamples to WaveParameters.SAMPLESEC. This check
                     // therefore only passes when the requested rate equals that value.
                     if (waveFormat.SamplesPerSecond == sampleRate)
@@ -112,8 +115,8 @@ namespace VoiceConf
         public string getVoiceApplicationDirectory()
         {
             // The third argument of Registry.GetValue is only returned when the key exists but the
-            // value does not. A missing key gives null, which the caller treats as failure.
-            object o = Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\Zalrevel Medical\\Zalrevel Instructor Application", "VoiceConferenceApplication", "");
+            // value does not. It is null, as for a missing key, which the caller treats as failure.
+            object o = Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\Zalrevel Medical\\Zalrevel Instructor Application", "VoiceConferenceApplication", null);
             if (o == null)
             {
                 return null;
@@ -204,7 +207,7 @@ namespace VoiceConf
         public byte[] MixNextBytes(byte[] data, WaveFormat VCAwaveFormat)
         {
             int dataOriginalLength = data.Length;
-            byte[] resultat = new byte[dataOriginalLength];
+            byte[] resultat = (byte[])data.Clone();
             try {
                 lock (threadLock)
                 {
@@ -229,16 +232,16 @@ namespace VoiceConf
                             }
                         }
                         // All samples are in 2-bytes Little Endian (least significant byte first)
-                        // Check for end of sample data in each packet (pad with zeros if needed)
+                        // Check for end of sample data in each packet (the rest keeps the caller's audio)
                         int length = Math.Min(dataOriginalLength, wavBytes.Length - byteCount);
                         for (int i = 0; i < length; i += 2)
                         {
                             // Mix the two data arrays into a new which is to be played (or used elsewhere).
                             // Check for over/underflow on the arrays.
                             float total = (float)BitConverter.ToInt16(data, i) + (float)BitConverter.ToInt16(wavBytes, byteCount + i);
-                            // The sum of two Int16 values can exceed the Int16 range. The cast
-                            // does not clamp it, so loud input wraps around instead of clipping.
-                            BitConverter.GetBytes((Int16)Math.Round(total)).CopyTo(resultat, i);
+                            // The sum of two Int16 values can exceed the Int16 range, so it is
+                            // clipped to that range before the cast.
+                            BitConverter.GetBytes((Int16)Math.Round(Math.Max(Int16.MinValue, Math.Min(Int16.MaxValue, total)))).CopyTo(resultat, i);
                         }
                         // byteCount only ever advances by an even length, keeping reads aligned to
                         // 2-byte samples.
@@ -261,26 +264,23 @@ namespace VoiceConf
         // Save selected parts of the received audio stream to wav file (for debug/trace). 
         public void SaveWaveFile(WaveFormat wf, byte[] wavBytes, string fileName)
         {
-            // These fields are shared with playback. A save made during playback replaces the
-            // playing buffer and format.
-            waveFormat = wf;
-            this.fileName = fileName;
-            this.wavBytes = wavBytes;
-
             // Invoke a new thread to save the wav file.
             Thread saveWaveFileProcThread = new Thread(saveWaveFileProc);
             saveWaveFileProcThread.IsBackground = true;
             saveWaveFileProcThread.Name = "WavSave";
             saveWaveFileProcThread.Priority = ThreadPriority.BelowNormal;
-            saveWaveFileProcThread.Start();
+            saveWaveFileProcThread.Start(new object[] { wf, wavBytes, fileName });
         }
 
         /// <summary>
-        /// Writes a 44-byte canonical RIFF/WAVE header followed by the raw data, using the fields
-        /// set by SaveWaveFile.
+        /// Writes a 44-byte canonical RIFF/WAVE header followed by the raw data, using the format,
+        /// data and file name that SaveWaveFile hands over.
         /// </summary>
         private void saveWaveFileProc(object state)
         {
+            WaveFormat waveFormat = (WaveFormat)((object[])state)[0];
+            byte[] wavBytes = (byte[])((object[])state)[1];
+            string fileName = (string)((object[])state)[2];
             // empty 44 bytes header (saved later in function).
             byte[] headerbytes = new byte[44];
             MemoryStream ms = new System.IO.MemoryStream(headerbytes, 0, 44, true);
@@ -437,8 +437,8 @@ namespace VoiceConf
                 // Dump the rest of the channels after down mixing
                 if (channels > 1)
                 {
-                    // The channel sum is not divided by the channel count, so stereo peaks can
-                    // exceed the Int16 range and wrap on the cast.
+                    // The channel sum is divided by the channel count, so it stays in the Int16
+                    // range.
                     byte[] wavDataMsossOut = new byte[(int)(fileWavData.Length / channels)];
                     for (int byteC = 0; byteC < wavDataMsossOut.Length; byteC += 2)
                     {
@@ -450,7 +450,7 @@ namespace VoiceConf
                             // n*2*channels + channel*2, because byteC is already n*2.
                             totalAudio += BitConverter.ToInt16(fileWavData, (byteC * channels) + (channel * 2));
                         }
-                        BitConverter.GetBytes((Int16)Math.Round(totalAudio)).CopyTo(wavDataMsossOut, byteC);
+                        BitConverter.GetBytes((Int16)Math.Round(totalAudio / channels)).CopyTo(wavDataMsossOut, byteC);
                     }
                     fileWavData = wavDataMsossOut;
                 }
@@ -637,8 +637,8 @@ namespace VoiceConf
                     convrt.StartInfo = exter;
                     convrt.Start();
 
-                    // This busy-waits for up to 10 s. A timed-out process is not killed, and the
-                    // exit code is never checked, so a failed conversion still returns outputFile.
+                    // This busy-waits for up to 10 s. A timed-out cmd.exe is killed with the
+                    // converter it started, and a failed conversion returns the original file.
                     while(!convrt.HasExited && spent.TotalMilliseconds < 10000)
                     {
                         spent = DateTime.Now - startTime;
@@ -646,7 +646,13 @@ namespace VoiceConf
 
                     if(spent.TotalMilliseconds >= 10000)
                     {
+                        Process.Start(new ProcessStartInfo("taskkill.exe", "/F /T /PID " + convrt.Id) { CreateNoWindow = true, UseShellExecute = false });
                         ClientWarningManager.get().reportTrace("File could not be converted to standard format. Timeout.");
+                        return filename;
+                    }
+
+                    if (convrt.ExitCode != 0)
+                    {
                         return filename;
                     }
                 }
@@ -656,9 +662,8 @@ namespace VoiceConf
                 return filename;
             }
 
-            // The converted file is moved from the fixed temp name to the cache name. File.Move
-            // fails if a cached file with that name already exists, for example after a forced
-            // reconversion.
+            // The converted file is moved from the fixed temp name to the cache name. Move replaces
+            // a cached file with that name, for example after a forced reconversion.
             if(useTempCopy && !Move(output, outputFile))
             {
                 // Move it to the specified destinated. This is done because .NET can not write directly to the file specified (the same way as a regular .cmd script can).
@@ -671,7 +676,7 @@ namespace VoiceConf
         }
 
         /// <summary>
-        /// Moves the file
+        /// Moves the file, replacing the destination
         /// </summary>
         /// <param name="from">The source path</param>
         /// <param name="to">The destination path</param>
@@ -680,6 +685,10 @@ namespace VoiceConf
         {
             try
             {
+                if (File.Exists(to))
+                {
+                    File.Delete(to);
+                }
                 File.Move(from, to);
                 return true;
             }
