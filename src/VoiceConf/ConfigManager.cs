@@ -188,7 +188,7 @@ namespace VoiceConf
         //Dynamic Shrinkage
         public static bool shrinkToPrefetchDelOldest = (Boolean.TryParse(ConfigurationManager.AppSettings["shrinkToPrefetchDelOldest"],out tempBool)) ? tempBool : true ;
         public static int shrinkToPrefetchDelOldestInterval = (Int32.TryParse(ConfigurationManager.AppSettings["shrinkToPrefetchDelOldestInterval"],out tempInt)) ? tempInt : 10 ;
-        public static bool shrinkToPrefetchDelSilence = (Boolean.TryParse(ConfigurationManager.AppSettings["shrinkTo    PrefetchDelSilence"],out tempBool)) ? tempBool : false ;
+        public static bool shrinkToPrefetchDelSilence = (Boolean.TryParse(ConfigurationManager.AppSettings["shrinkToPrefetchDelSilence"],out tempBool)) ? tempBool : false ;
         public static int pcmSilenceLevel = (Int32.TryParse(ConfigurationManager.AppSettings["pcmSilenceLevel"],out tempInt)) ? tempInt : 50 ;
         public static bool calcAvgPcmSampleValue = (Boolean.TryParse(ConfigurationManager.AppSettings["calcMeanPcmSampleValue"],out tempBool)) ? tempBool : true ;
         public static int shrinkToPrefetchStartBorder = (Int32.TryParse(ConfigurationManager.AppSettings["shrinkToPrefetchStartBorder"],out tempInt)) ? tempInt : 90 ;
@@ -540,8 +540,9 @@ namespace VoiceConf
 				if (ConfigurationManager.AppSettings["InterfaceIP"] == null)
 				{
 					// Item not found
-					System.Management.ManagementObjectSearcher query = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = 'TRUE'");
-					foreach (System.Management.ManagementObject mo in query.Get())
+					using (System.Management.ManagementObjectSearcher query = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = 'TRUE'"))
+					using (System.Management.ManagementObjectCollection adapters = query.Get())
+					foreach (System.Management.ManagementObject mo in adapters)
 					{
 					    string[] gateways = (string[])mo["DefaultIPGateway"];
 						if (gateways != null)

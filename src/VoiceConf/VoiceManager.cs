@@ -2847,9 +2847,9 @@ namespace VoiceConf
             if (this.linkBoxKeepAlive == null)
             {
                 this.linkBoxKeepAlive = new System.Timers.Timer();
+                this.linkBoxKeepAlive.Elapsed += new ElapsedEventHandler(sendLinkBoxKeepAliveMessage);
             }
             this.linkBoxKeepAlive.Interval = 500;
-            this.linkBoxKeepAlive.Elapsed += new ElapsedEventHandler(sendLinkBoxKeepAliveMessage);
             this.linkBoxKeepAlive.Enabled = true;
         }
 
@@ -2978,7 +2978,7 @@ namespace VoiceConf
         public void AdjustAudioRouteVolume(double percentage)
         {
             //1 = Max.  -1 = Min.
-            masterSpeaker.SetARSpeakerVolume((UInt32)(65535 * percentage));
+            masterSpeaker.SetARSpeakerVolume((UInt32)(65535 * Math.Max(0, percentage)));
         }
 
         public void MuteAudioRouteVolume(Boolean mute)

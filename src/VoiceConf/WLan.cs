@@ -76,11 +76,7 @@ namespace VoiceConf
             public const int wlan_interface_state_disconnected = 4;
             public const int wlan_interface_state_associating = 5;
             public const int wlan_interface_state_discovering = 6;
-            /// <summary>
-            /// authenticating has the same value as discovering, so the two states cannot be told
-            /// apart through these constants.
-            /// </summary>
-            public const int wlan_interface_state_authenticating = 6;
+            public const int wlan_interface_state_authenticating = 7;
         }
 
         public enum WLAN_OPCODE_VALUE_TYPE
@@ -198,8 +194,7 @@ namespace VoiceConf
         }
 
         /// <summary>
-        /// This returns 1 whenever no managed exception is thrown. The native result code is
-        /// ignored, so a failed open still reports success and leaves clientHandle zero.
+        /// This returns 1 when the handle is opened, and 0 when the native call fails or throws.
         /// </summary>
         public int initWLan()
         {
@@ -215,6 +210,7 @@ namespace VoiceConf
                     out negotiatedVersion,
                     out clientHandle
                 );
+                if (result != 0) return 0;
             }
             catch(Exception e)
             {
@@ -231,7 +227,7 @@ namespace VoiceConf
         /// <summary>
         /// Sets background scanning on the first enumerated interface only. It returns 1 on success
         /// and 0 on any failure or when no interface exists. The interface list from
-        /// WlanEnumInterfaces is not freed.
+        /// WlanEnumInterfaces is freed once it is copied.
         /// </summary>
         public int setBackgroundScanEnabled(bool scanEnabled)
         {
@@ -248,6 +244,7 @@ namespace VoiceConf
                 if (result == 0)
                 {
                     WLAN_INTERFACE_INFO_LIST wilist = new WLAN_INTERFACE_INFO_LIST(pIfaceList);
+                    WlanFreeMemory(pIfaceList);
 
                     if (wilist.dwNumberOfItems > 0)
                     {
@@ -309,6 +306,7 @@ namespace VoiceConf
                 if (result == 0)
                 {
                     WLAN_INTERFACE_INFO_LIST wilist = new WLAN_INTERFACE_INFO_LIST(pIfaceList);
+                    WlanFreeMemory(pIfaceList);
 
                     if (wilist.dwNumberOfItems > 0)
                     {
@@ -369,6 +367,7 @@ namespace VoiceConf
                 if (result == 0)
                 {
                     WLAN_INTERFACE_INFO_LIST wilist = new WLAN_INTERFACE_INFO_LIST(pIfaceList);
+                    WlanFreeMemory(pIfaceList);
 
                     if (wilist.dwNumberOfItems > 0)
                     {
@@ -422,6 +421,7 @@ namespace VoiceConf
                 if (result == 0)
                 {
                     WLAN_INTERFACE_INFO_LIST wilist = new WLAN_INTERFACE_INFO_LIST(pIfaceList);
+                    WlanFreeMemory(pIfaceList);
 
                     if (wilist.dwNumberOfItems > 0)
                     {
