@@ -127,9 +127,7 @@ namespace VoiceConf
             compressWaveFormat.wBitsPerSample = 16; /* number of bits per sample of mono data */
             compressWaveFormat.cbSize = 0; /* the count in bytes of the size of extra information (after cbSize) */
             compressWaveFormat.nBlockAlign = (short)(compressWaveFormat.nCHannels * (compressWaveFormat.wBitsPerSample / 8));
-            // Uses the stereo capture block alignment, so this rate is twice a mono rate computed
-            // from nBlockAlign above.
-            compressWaveFormat.nAvgBytesPerSec = (uint)(waveFormat.BlockAlignment * waveFormat.SamplesPerSecond);
+            compressWaveFormat.nAvgBytesPerSec = (uint)(compressWaveFormat.nBlockAlign * compressWaveFormat.nSamplesPerSec);
 
             string fType = ConfigManager.Compression;
             if (fType == "adpcm")
@@ -166,6 +164,10 @@ namespace VoiceConf
         public void Dispose()
         {
             this.StopRecording(true, true, true);
+            if (outFile != null)
+            {
+                outFile.Close();
+            }
             if ( captureBuffer != null ) {
                 try {
                     this.captureBuffer.Dispose();
@@ -333,15 +335,17 @@ namespace VoiceConf
                 lock ( this.recordingChangeLock ) {
                     this.RecordingStatus.Disable(true, true, true);
 
-                    if ( this.recorderThread != null && this.recorderThread.IsAlive ) {
+                    if ( this.recorderThread != null && this.recorderThread.IsAlive && this.recorderThread != Thread.CurrentThread ) {
                         // The thread gets up to three seconds to send the fade-out and leave its
-                        // loop on its own; only if still alive afterwards is it aborted below.
+                        // loop on its own; only if still alive afterwards is it aborted below. The
+                        // thread itself, resetting its device, is neither joined nor aborted.
                         recorderThread.Join(3000); // Wait for the thread to be finished
                     }
                     isFinished = true;
 
-                    // Kill the event timer, which StartRecording sets only with useFetchAudioTimer
-                    if (ConfigManager.useFetchAudioTimer) timeKillEvent(fetchAudioFrameTimer);
+                    // Kill the event timer, which StartRecording sets only with useFetchAudioTimer,
+                    // once it has sent the fade-out or three seconds have passed
+                    if (ConfigManager.useFetchAudioTimer) { SpinWait.SpinUntil(() => !this.FadeOutRecordingSoundFilter.fadingSound, 3000); timeKillEvent(fetchAudioFrameTimer); }
 
                     // Log some stats, about how many times we fetched frames and how often we fetch them etc.
                     TimeSpan recordingDurationTimeSpan = DateTime.Now - startRecordingTime;
@@ -369,7 +373,7 @@ namespace VoiceConf
                         }
                     }
 
-                    if ( recorderThread != null && recorderThread.IsAlive ) {
+                    if ( recorderThread != null && recorderThread.IsAlive && recorderThread != Thread.CurrentThread ) {
                         try {
                             ClientWarningManager.get().reportError("RecordSound.StopRecording aborted a thread");
                             recorderThread.Abort();
@@ -442,7 +446,7 @@ namespace VoiceConf
             // or restarted.
             if ( captureDevice != null ) { // only if already set
                 restartRecordingAfterStopRecording = true;
-                if ( this.recorderThread != null ) {
+                if ( this.recorderThread != null || this.RecordingStatus.IsRecording ) {
                     this.StopRecording(true, true, true);
                 }
 
@@ -454,6 +458,7 @@ namespace VoiceConf
                             ClientWarningManager.get().reportTrace("RecordSound SetAudioDevice call: captureBuffer.Dispose");
                         }
                         this.captureBuffer.Dispose();
+                        this.captureBuffer = null;
                     }
                     if (captureDevice != null)
                     {
@@ -462,6 +467,7 @@ namespace VoiceConf
                             ClientWarningManager.get().reportTrace("RecordSound SetAudioDevice call: captureDevice.Dispose");
                         }
                         this.captureDevice.Dispose();
+                        this.captureDevice = null;
                     }
                 }
                 catch ( Exception ex ) {
@@ -598,9 +604,14 @@ namespace VoiceConf
                     }
                     catch ( ArgumentException ) {
                         this.SetAudioDevice(this.audioDevice);
+                        // The reset stopped this recording and started a new thread if it restarted.
+                        break;
                     }
-                    catch ( Exception ) {
-                        // Happens when stopping the recording. Just ignore...
+                    catch ( Exception ex ) {
+                        // Happens when stopping the recording. A lasting error is reported and
+                        // retried after the poll delay.
+                        if (ConfigManager.logExceptionsVerbose) ClientWarningManager.get().reportException(ex, "RecordSound ThreadProc: " + ex.Message);
+                        Thread.Sleep(10);
                     }
                 }
             }
@@ -661,7 +672,7 @@ namespace VoiceConf
                             {
                                 byte[] currentBuff = new byte[RECBUFFERSIZE];
 
-                                if (this.RecordingStatus.IsRecordingFromMic)
+                                if (this.RecordingStatus.IsRecordingFromMic || this.FadeOutRecordingSoundFilter.fadingSound)
                                 {
                                     byte[] buff = new byte[RECBUFFERSIZE * 2]; // Size/2 --> 16Bit, Stereo Samples in short array
 
@@ -706,7 +717,7 @@ namespace VoiceConf
                             }
                         }
                     }
-                    while ( !ConfigManager.fetchOneAudioFramePerInterval && DataRead >= (this.RECBUFFERSIZE * 2) ); // Fetch all data the loop sees
+                    while ( !ConfigManager.fetchOneAudioFramePerInterval && DataRead >= (this.RECBUFFERSIZE * 2) && captureBuffer != null && captureBuffer.Capturing ); // Fetch all data the loop sees
                 }
             }
             catch ( ArgumentException ae) {
@@ -795,7 +806,7 @@ namespace VoiceConf
                     }
 
                     dataToSend = vManager.speexCompressor.CompressSound(handleFading(data));
-                    if (ConfigManager.logTxFetchAudiFramesWithFrame)
+                    if (ConfigManager.logTxFetchAudiFramesWithFrame && dataToSend.Length >= 20)
                     {
                         ClientWarningManager.get().reportTrace("TF SPEEX " + BitConverter.ToString(dataToSend, 0, 20) + "..." +
                             BitConverter.ToString(dataToSend, dataToSend.Length - 11, 10));
