@@ -525,10 +525,7 @@ namespace VoiceConf
         /// <returns>The path of the converted version (in temp/VCA/AudioConversion), or the original file upon error</returns>
         public static string GetConvertedVersion(string filename, bool forceNew = false)
         {
-            string folder = GetConvertedAudioFolderPath();
-            // The cache is keyed by the base file name and a hash of the full path, so sources with
-            // the same name in different folders, or with different extensions, are cached apart.
-            string outputFile = folder + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(filename) + "_" + Path.GetFullPath(filename).GetHashCode().ToString("X8") + ".wav";
+            string outputFile = ConvertedFilePath(filename);
 
             if(forceNew || !File.Exists(outputFile))
             {
@@ -536,6 +533,16 @@ namespace VoiceConf
             }
 
             return outputFile;
+        }
+
+        /// <summary>
+        /// The cache path of a source's converted version. The cache is keyed by the base file name
+        /// and a hash of the full path, so sources with the same name in different folders, or with
+        /// different extensions, are cached apart.
+        /// </summary>
+        private static string ConvertedFilePath(string filename)
+        {
+            return Path.Combine(GetConvertedAudioFolderPath(), Path.GetFileNameWithoutExtension(filename) + "_" + Path.GetFullPath(filename).GetHashCode().ToString("X8") + ".wav");
         }
 
         /// <summary>
@@ -555,7 +562,7 @@ namespace VoiceConf
             }
 
             string folder = GetConvertedAudioFolderPath();
-            string outputFile = Path.Combine(folder, Path.GetFileNameWithoutExtension(filename) + "_" + Path.GetFullPath(filename).GetHashCode().ToString("X8") + ".wav");
+            string outputFile = ConvertedFilePath(filename);
 
 
             if (!Directory.Exists(folder))
