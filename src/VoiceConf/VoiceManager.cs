@@ -2219,6 +2219,11 @@ namespace VoiceConf
             {
                 soundStatusTimer.Stop();
             }
+            if (mSendUpdatedSoundQualityTimer != null)
+            {
+                mSendUpdatedSoundQualityTimer.Stop();
+            }
+            StopLinkBoxKeepAlive();
             if (mAudioDeviceConfiguration != null)
             {
                 mAudioDeviceConfiguration.Stop();
@@ -2304,6 +2309,11 @@ namespace VoiceConf
                 {
                     Mic = null;
                 }
+            }
+
+            if (speakEvent != null)
+            {
+                speakEvent.Close();
             }
 
             sDisposed = true;
