@@ -98,7 +98,7 @@ public class BiQuadFilter
             // clamped before the cast.
             for (int j = 0; j < data.Length; j += 2)
             {
-                BitConverter.GetBytes((Int16)Math.Round(this.process((float)BitConverter.ToInt16(data, j)))).CopyTo(data, j);
+                BitConverter.GetBytes((Int16)Math.Round(this.process(BitConverter.ToInt16(data, j)))).CopyTo(data, j);
             }
         }
     }

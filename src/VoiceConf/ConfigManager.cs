@@ -348,7 +348,7 @@ namespace VoiceConf
         private const string ENABLE_MANIKIN_ECHO_CANCELLER_FAILED_MSG = "Error! Enabling Acoustic Echo Canceller in Manikin FAILED!\nTry to restart Manikin to resolve the problem";
 		//*--------------------- Configuration settings ----------------------------------*
 
-		object threadLock1 = new object();
+		object echoCancellerLock = new object();
 
 
     	//Private Variables
@@ -508,7 +508,7 @@ namespace VoiceConf
 			// Maps the 0..65535 PC volume scale to a 0..10 scale, rounded to nearest. For example,
 			// 30000 gives 4.58 + 0.5, which is 5, and 65535 gives 10. Inputs above 65535 give
 			// results above 10.
-			return (int)((((double)PCVolume / 65535.0 * 10.0) + 0.5));
+			return (int)((((double)PCVolume / maxVolume * 10.0) + 0.5));
 		}
 
 		/// <summary>
@@ -650,7 +650,7 @@ namespace VoiceConf
 
             // A payload that fails to deserialize yields null, which is then passed on to the
             // overload below.
-            handleConfigParams(DeserializeClentServerCommInfo(rawData));
+            handleConfigParams(DeserializeClientServerCommInfo(rawData));
         }
 
 		public void handleConfigParams(ClientServerCommInfo clientServerCommInfo)
@@ -667,10 +667,10 @@ namespace VoiceConf
 
         private void handleEchoCancellerConfig(EchoCancellerOperation echoCancellerOperation)
         {
-            // Echo-canceller state changes from the network are serialized on threadLock1. The
+            // Echo-canceller state changes from the network are serialized on echoCancellerLock. The
             // state-change delegates are invoked while the lock is held and must already be set,
             // because they are called without a null check.
-            lock (threadLock1)
+            lock (echoCancellerLock)
             {
                 if (echoCancellerOperation == EchoCancellerOperation.ENABLE_TWO_WAY_COMMUNICATION)
                 {                                            
@@ -710,7 +710,7 @@ namespace VoiceConf
 				if (!IsManikin)
 				{
                     // This is modal, so it blocks the thread that handles the message while
-                    // holding threadLock1 until the user dismisses it.
+                    // holding echoCancellerLock until the user dismisses it.
                     MessageBox.Show(ENABLE_MANIKIN_ECHO_CANCELLER_FAILED_MSG);
 
                     twoWayCommunicationStateChange.Invoke(false);
@@ -835,10 +835,10 @@ namespace VoiceConf
         /// </summary>
         public void sendConfigUpdate(EchoCancellerOperation ecOperation)
         {
-			NetDataLib.ContentsData mContent = buildConfigContentsData();
+			NetDataLib.ContentsData contentsData = buildConfigContentsData();
 			ClientServerCommInfo commInfo = new ClientServerCommInfo(CommInfoType.newEchoCancellerOp);
 			commInfo.echoCancellerOperation = ecOperation;
-			serializeAndSend(mContent, commInfo);
+			serializeAndSend(contentsData, commInfo);
         }
 
         /// <summary>
@@ -847,11 +847,11 @@ namespace VoiceConf
         /// </summary>
         public void sendConfigUpdate(VolumeOperations volOp, uint volume)
         {
-			NetDataLib.ContentsData mContent = buildConfigContentsData();
+			NetDataLib.ContentsData contentsData = buildConfigContentsData();
 			ClientServerCommInfo commInfo = new ClientServerCommInfo(CommInfoType.manikinVolume);
 			commInfo.volumeOpInfo.volumeLevel = volume;
 			commInfo.volumeOpInfo.volumeSetting = volOp;
-			serializeAndSend(mContent, commInfo);
+			serializeAndSend(contentsData, commInfo);
 
 			if (volOp == VolumeOperations.manikinNoiseReduction)
 			{
@@ -880,7 +880,7 @@ namespace VoiceConf
  							// example, 45874 gives about 0.7. The widening to Int64 keeps the
  							// subtraction from wrapping as unsigned. The guard above avoids
  							// dividing by zero if the limits are changed.
- 							audioRouteVolume = (double)((Int64)volume - minVolume) / (double)(maxVolume - minVolume);
+ 							audioRouteVolume = (double)((Int64)volume - minVolume) / (maxVolume - minVolume);
 						}
 						vm.AdjustAudioRouteVolume(audioRouteVolume);
 					}
@@ -888,67 +888,67 @@ namespace VoiceConf
 					break;
 
 				case VolumeOperations.manikinMicVolumeAdjust:
-					VoiceManager vm2 = VoiceManager.sGet();
-					if (vm2.HasLinkBoxChannel)
+					vm = VoiceManager.sGet();
+					if (vm.HasLinkBoxChannel)
 					{
-						vm2.LinkBoxMicVolume = (uint)convertPCVolumeToLinkboxVolume(volume);
+						vm.LinkBoxMicVolume = (uint)convertPCVolumeToLinkboxVolume(volume);
 					}
 					ManikinMicVolume = volume;
 					break;
 
 				case VolumeOperations.manikinMuteMic:
 					ManikinMicMuted = true;
-					VoiceManager vm3 = VoiceManager.sGet();
-					if (vm3.HasLinkBoxChannel)
+					vm = VoiceManager.sGet();
+					if (vm.HasLinkBoxChannel)
 					{
 						// Muting is carried to the link box by writing volume 0. The stored
 						// ManikinMicVolume is left as it is, so unmuting can restore it.
-						vm3.LinkBoxMicVolume = 0;
+						vm.LinkBoxMicVolume = 0;
 					}
 					break;
 
 				case VolumeOperations.manikinUnMuteMic:
 					ManikinMicMuted = false;
-					VoiceManager vm45 = VoiceManager.sGet();
-					if (vm45.HasLinkBoxChannel)
+					vm = VoiceManager.sGet();
+					if (vm.HasLinkBoxChannel)
 					{
 						// Unmute restores the link box using the volume passed with this message,
 						// not the stored one.
-						vm45.LinkBoxMicVolume = (uint)ConfigManager.convertPCVolumeToLinkboxVolume(volume);
+						vm.LinkBoxMicVolume = (uint)ConfigManager.convertPCVolumeToLinkboxVolume(volume);
 					}
 					break;
 
 				case VolumeOperations.manikinMuteSpeaker:
 					ManikinSpeakerMuted = true;
-					VoiceManager vm4 = VoiceManager.sGet();
-					if (vm4.HasLinkBoxChannel)
+					vm = VoiceManager.sGet();
+					if (vm.HasLinkBoxChannel)
 					{
-						vm4.LinkBoxSpeakerVolume = 0;
+						vm.LinkBoxSpeakerVolume = 0;
 					}
-					if (vm4.getDeviceConfiguration().EnableAudioRoute)
+					if (vm.getDeviceConfiguration().EnableAudioRoute)
 					{
-						vm4.MuteAudioRouteVolume(true);
+						vm.MuteAudioRouteVolume(true);
 					}
 					break;
 
 				case VolumeOperations.manikinUnMuteSpeaker:
 					ManikinSpeakerMuted = false;
-					VoiceManager vm5 = VoiceManager.sGet();
-					if (vm5.HasLinkBoxChannel)
+					vm = VoiceManager.sGet();
+					if (vm.HasLinkBoxChannel)
 					{
-						vm5.LinkBoxSpeakerVolume = (uint)convertPCVolumeToLinkboxVolume(volume);
+						vm.LinkBoxSpeakerVolume = (uint)convertPCVolumeToLinkboxVolume(volume);
 					}
-					if (vm5.getDeviceConfiguration().EnableAudioRoute)
+					if (vm.getDeviceConfiguration().EnableAudioRoute)
 					{
-						vm5.MuteAudioRouteVolume(false);
+						vm.MuteAudioRouteVolume(false);
 					}
 					break;
 
                 case VolumeOperations.manikinCutOffFreqeuncy:
-                    VoiceManager vm6 = VoiceManager.sGet();
-                    if (vm6.HasLinkBoxChannel)
+                    vm = VoiceManager.sGet();
+                    if (vm.HasLinkBoxChannel)
                     {
-                        vm6.LinkBoxCutOffFrequency = volume;
+                        vm.LinkBoxCutOffFrequency = volume;
                     }
                     CutOffFrequency = volume;
                     break;
@@ -984,16 +984,16 @@ namespace VoiceConf
 			return new NetDataLib.ContentsData() { mType = NetDataLib.ContentsType.TEXT, mLayoutKind = NetDataLib.LayoutKind.ProtoBuf, mFormatterVersion = "" };
 		}
 
-		public void serializeAndSend(NetDataLib.ContentsData contensData, ClientServerCommInfo commInfo)
+		public void serializeAndSend(NetDataLib.ContentsData contentsData, ClientServerCommInfo commInfo)
 		{
 			// Without a registered TcpManager the message is dropped silently.
 			if (mTcpManager != null)
 			{
 				// A serialization failure yields a null payload, which is still sent.
-				contensData.SetBinary(SerializeClentServerCommInfo(commInfo));
+				contentsData.SetBinary(SerializeClientServerCommInfo(commInfo));
 				DataPacket dataPacket = new DataPacket();
 				dataPacket.mSenderId = HostNameInfo.GetBonjourAndAliveDataName();
-				dataPacket.mContentsData = contensData;
+				dataPacket.mContentsData = contentsData;
 				mTcpManager.SendDataPacket(dataPacket);
 			}
 		}
@@ -1106,7 +1106,7 @@ namespace VoiceConf
 		/// <summary>
 		/// Returns null instead of throwing if protobuf-net cannot serialize the object.
 		/// </summary>
-		private static byte[] SerializeClentServerCommInfo(ClientServerCommInfo clientServerCommInfo)
+		private static byte[] SerializeClientServerCommInfo(ClientServerCommInfo clientServerCommInfo)
 		{
 			using (MemoryStream stream = new MemoryStream())
 			{
@@ -1126,7 +1126,7 @@ namespace VoiceConf
 		/// Returns null instead of throwing on malformed data. A null array makes the MemoryStream
 		/// constructor throw, outside the try.
 		/// </summary>
-		private static ClientServerCommInfo DeserializeClentServerCommInfo(byte[] aData)
+		private static ClientServerCommInfo DeserializeClientServerCommInfo(byte[] aData)
 		{
 			using (MemoryStream stream = new MemoryStream(aData))
 			{
