@@ -142,7 +142,7 @@ namespace VoiceConf
         System.Timers.Timer linkBoxKeepAlive;
 
         String previousActiveChannel = null;
-        ChannelType previourChannelType;
+        ChannelType previousChannelType;
 
         public bool HasLinkBoxChannel { get { return linkBoxChannelName != null; } }
 
@@ -196,8 +196,7 @@ namespace VoiceConf
 
         private VoiceManager()
 		{
-            DateTime tempDateTime = DateTime.Now;
-            sendSessionNumber = tempDateTime.Millisecond;
+            sendSessionNumber = DateTime.Now.Millisecond;
             lastSpeexReceiveTime = DateTime.Now;
             lastSpeexSendTime = DateTime.Now;
 
@@ -993,7 +992,7 @@ namespace VoiceConf
 
                         if (ConfigManager.logSignalling)
                         {
-                            NetDataLib.ClientWarningManager.get().reportTrace(String.Format(@__Function() + " attendees updated: attendee: " + attendee + " status: " + status.ToString() + " address: " + address + " called by: " + calledBy));
+                            NetDataLib.ClientWarningManager.get().reportTrace(String.Format(__Function() + " attendees updated: attendee: " + attendee + " status: " + status.ToString() + " address: " + address + " called by: " + calledBy));
                         }
                         channelAttendees[(attendee)] = newAttendee;
                         return hasChanged;
@@ -1276,7 +1275,7 @@ namespace VoiceConf
         {
             if (addr != null && remoteName != getLocalMachineName())
             {
-                Uri uri = new Uri("tcp://" + addr + ":9898");
+                Uri uri = new Uri(ConfigManager.TCP_CONFIG_STR + addr + ConfigManager.TCP_PORT_STR);
 
                 mTcpManager.Connect(uri);
             }
@@ -1285,10 +1284,10 @@ namespace VoiceConf
         public void StartConnectionListener()
         {
             /* Lets accept all our interfaces*/
-            string uriStartStrings = "tcp://" + IPAddress.Any.ToString() + ":9898";
+            string listenUri = ConfigManager.TCP_CONFIG_STR + IPAddress.Any.ToString() + ConfigManager.TCP_PORT_STR;
 
             mTcpManager = new TcpManager(new ByteArrayFromDelegate(processTcpPackets));
-            mTcpManager.StartSetupSocket(new Uri(uriStartStrings));
+            mTcpManager.StartSetupSocket(new Uri(listenUri));
             mTcpManager.ConnectionAdded += new TcpManager.ConnectionChangedHandler(OnConnectionAdded);
             mTcpManager.ConnectionLost += new TcpManager.ConnectionChangedHandler(OnConnectionLost);
             mTcpManager.ConnectionFailed += new TcpManager.ConnectionChangedHandler(mTcpManager_ConnectionFailed);
@@ -1364,9 +1363,9 @@ namespace VoiceConf
 
                     if (client.Value.clientSoundInfo != null && client.Value.clientSoundInfo.mChannelStatus != null)
                     {
-                        foreach (ChannelStatus arr in client.Value.clientSoundInfo.mChannelStatus)
+                        foreach (ChannelStatus channelStatus in client.Value.clientSoundInfo.mChannelStatus)
                         {
-                            NetDataLib.ClientWarningManager.get().reportTrace("channel name: " + arr.mName + " channel status: " + arr.mStatus);
+                            NetDataLib.ClientWarningManager.get().reportTrace("channel name: " + channelStatus.mName + " channel status: " + channelStatus.mStatus);
                         }
                     }
                 }
@@ -1457,17 +1456,17 @@ namespace VoiceConf
             Boolean bLinkBox = false;
             using (Aldetra.Threading.TimedLock.Lock(mConnectedClients))
             {
-                foreach (KeyValuePair<string, ClientInfo> uid in mConnectedClients) // uid: keyValuePair <string, ClientInfo>
+                foreach (KeyValuePair<string, ClientInfo> client in mConnectedClients)
                 {
-                    if (uid.Value.ipAddress == ip && uid.Value.connectionStatus != newStatus) //Remember IP is unique client key
+                    if (client.Value.ipAddress == ip && client.Value.connectionStatus != newStatus) //Remember IP is unique client key
                     {
-						uid.Value.connectionStatus = newStatus;
+						client.Value.connectionStatus = newStatus;
 
-                        if (uid.Value.clientSoundInfo.mSenderIsManikin)
+                        if (client.Value.clientSoundInfo.mSenderIsManikin)
                         {
                             bManikin = true;
                         }
-                        else if (uid.Value.isLinkBox)
+                        else if (client.Value.isLinkBox)
                         {
                             bLinkBox = true;
                         }
@@ -1479,10 +1478,10 @@ namespace VoiceConf
                         //Cleanup if a client dies (power off)
                         if (newStatus == ConnectionStatus.DISCONNECTED)
                         {
-                            NetDataLib.ClientWarningManager.get().reportTrace("Removing disconnected client: " + uid.Key + " ip: " + uid.Value.ipAddress);
-                            mConnectedClients.Remove(uid.Key);
+                            NetDataLib.ClientWarningManager.get().reportTrace("Removing disconnected client: " + client.Key + " ip: " + client.Value.ipAddress);
+                            mConnectedClients.Remove(client.Key);
                             // Before re-evaluating, which may add the client and its send address again.
-                            if (bInstructor) mServerFacade.DeleteFromSendJob(jobNameChat, "udp://" + ip + audioUdpPort);
+                            if (bInstructor) mServerFacade.DeleteFromSendJob(jobNameChat, ConfigManager.UDP_CONFIG_STR + ip + audioUdpPort);
 
                             reEvaluateBonjourData();
                         }
@@ -1490,8 +1489,8 @@ namespace VoiceConf
                         if (newStatus == ConnectionStatus.CONNECTED && useDirectedUDP)
                         {
                             //If sender sends directed UDP connect, connect back
-                            NetDataLib.ClientWarningManager.get().reportTrace("Add Directed UDP Send Receive client: " + uid.Key + " ip: " + uid.Value.ipAddress);
-                            addUdpSendReceiveAddr(uid.Value.ipAddress, uid.Value.isLinkBox);
+                            NetDataLib.ClientWarningManager.get().reportTrace("Add Directed UDP Send Receive client: " + client.Key + " ip: " + client.Value.ipAddress);
+                            addUdpSendReceiveAddr(client.Value.ipAddress, client.Value.isLinkBox);
                         }
                         break;
                     }
@@ -1527,10 +1526,10 @@ namespace VoiceConf
 
         public void addUdpSendReceiveAddr(string ipAddress, Boolean isLinkBox)
         {
-            string uriStrings = "udp://" + ipAddress + (isLinkBox ? linkBoxAudioUdpPort : audioUdpPort);
-            Trace(true, "Adding send and receive jobs to: " + uriStrings + " isLinkBox: " + isLinkBox);
-            addSendJob(uriStrings, isLinkBox);
-            AddReceiverJob(uriStrings, isLinkBox);
+            string uri = ConfigManager.UDP_CONFIG_STR + ipAddress + (isLinkBox ? linkBoxAudioUdpPort : audioUdpPort);
+            Trace(true, "Adding send and receive jobs to: " + uri + " isLinkBox: " + isLinkBox);
+            addSendJob(uri, isLinkBox);
+            AddReceiverJob(uri, isLinkBox);
         }
 
         public void RequestManualConnection(string ip, Action<string, string> created)
@@ -1920,9 +1919,9 @@ namespace VoiceConf
                 return;
             }
 
-            string name2 = item.Sender;
+            string senderName = item.Sender;
             string itemSendL = item.Sender.ToLower();
-            Trace(true, "ProcessBonjourData, sender: " + name2 + " ip: " + item.SenderIp);
+            Trace(true, "ProcessBonjourData, sender: " + senderName + " ip: " + item.SenderIp);
 
             //Dont process alive packets from yourself.
             if (item.Sender.ToLower() == mDNSForVCA.get().LocalService.Sender.ToLower())
@@ -1959,7 +1958,7 @@ namespace VoiceConf
                             info.connectionStatus = ConnectionStatus.CONNECTING;
                             info.ipAddress = item.SenderIp;
                             info.clientSoundInfo = new NetDataLib.SoundData();
-                            info.clientSoundInfo.mSender = name2;
+                            info.clientSoundInfo.mSender = senderName;
                             info.clientSoundInfo.mSenderIsManikin = itemIsManikin;
                             mConnectedClients.Add(itemSendL, info);
                             clientInfo = info;
@@ -1972,8 +1971,8 @@ namespace VoiceConf
                                 isInstructor = true;
                             }
 
-                            Trace(true, "ProcessBonjourData - AddTcpConnection: " + clientInfo.ipAddress + " sender: " + name2);
-                            AddTcpConnection(clientInfo.ipAddress, name2);
+                            Trace(true, "ProcessBonjourData - AddTcpConnection: " + clientInfo.ipAddress + " sender: " + senderName);
+                            AddTcpConnection(clientInfo.ipAddress, senderName);
 
                             AddWantedClient(itemSendL);
 
@@ -2000,7 +1999,7 @@ namespace VoiceConf
                 }
             }
 
-            checkChannelInformation(name2, item.SenderIp, item.VcaType, item.Channels, "ProcessBonjourData()");
+            checkChannelInformation(senderName, item.SenderIp, item.VcaType, item.Channels, "ProcessBonjourData()");
 
             if (isInstructor)
             {
@@ -2102,7 +2101,7 @@ namespace VoiceConf
         {
             bool hasRemoved = true;
             bool retval = false;
-            String fetchString;
+            String channelName;
 
             using (Aldetra.Threading.TimedLock.Lock(mChannels))
             {
@@ -2112,15 +2111,15 @@ namespace VoiceConf
                     {
                         foreach (ChannelStatus channel in mConnectedClients[soundClient].clientSoundInfo.mChannelStatus)
                         {
-                            fetchString = channel.mName;
+                            channelName = channel.mName;
                             if (newSoundDataList != null && newSoundDataList.Length > 0)
                             {
-                                if (mChannels.ContainsKey(fetchString))
+                                if (mChannels.ContainsKey(channelName))
                                 {
                                     hasRemoved = true;
                                     foreach (ChannelStatus updatedChannel in newSoundDataList)
                                     {
-                                        if (fetchString == updatedChannel.mName)
+                                        if (channelName == updatedChannel.mName)
                                         {
                                             hasRemoved = false;
                                             break;
@@ -2134,7 +2133,7 @@ namespace VoiceConf
                             }
                             if (hasRemoved)
                             {
-                                removeChannelAttendee(fetchString, soundClient);
+                                removeChannelAttendee(channelName, soundClient);
                                 retval = true;
                             }
                         }
@@ -2152,7 +2151,7 @@ namespace VoiceConf
             if (disablePlayback == false || mIsManikin == true)
                 player.StartPlaying();
 
-            if (player.vm.getDeviceConfiguration().EnableAudioRoute)
+            if (getDeviceConfiguration().EnableAudioRoute)
             {
                 player.StartPlayingAudioRoute();
             }
@@ -2327,15 +2326,15 @@ namespace VoiceConf
             {
                 return false;
             }
-            bool isManikin = false;
+            bool recordingToManikin = false;
             foreach (string sendTo in getSendList())
             {
                 if (sendTo != null && manikinName != null && (sendTo.ToLower() == manikinName.ToLower()) && getConnectedManikins().Contains(sendTo))
                 {
-                    isManikin = true;
+                    recordingToManikin = true;
                 }
             }
-            return isManikin;
+            return recordingToManikin;
         }
 
         public bool checkDiscardPacket(NetDataLib.DataPacket aPacket)
@@ -2348,14 +2347,14 @@ namespace VoiceConf
                 }
                 string targetChannel = aPacket.mContentsData.mReceivers[0];
                 bool isPresent;
-                string manikinPresent = "";
+                string presentManikinName = "";
                 if (mIsManikin)
                 {
                     isPresent = true;
                 }
                 else
                 {
-                    isPresent = manikinPresentInChannel(targetChannel, out manikinPresent);
+                    isPresent = manikinPresentInChannel(targetChannel, out presentManikinName);
                 }
                 using (Aldetra.Threading.TimedLock.Lock(mChannels))
                 {
@@ -2381,7 +2380,7 @@ namespace VoiceConf
                                     //is present in channel user is currently in
                                      isPresent &&
                                     //The manikin is currently not recording to the channel
-                                    isRecordingToManikin(manikinPresent))
+                                    isRecordingToManikin(presentManikinName))
                                    )
                                 {
                                     return true;
@@ -2395,7 +2394,7 @@ namespace VoiceConf
                                 //is present in channel user is currently in
                                 isPresent &&
                                 //current user that is a manikin is not recording to the channel
-                                !isRecordingToManikin(manikinPresent))
+                                !isRecordingToManikin(presentManikinName))
                                )
                             {
                                 return true;
@@ -2599,7 +2598,7 @@ namespace VoiceConf
             }
         }
 
-        public void emulateOutOfOrder(ContentsData contensData)
+        public void emulateOutOfOrder(ContentsData contentsData)
         {
         }
 
@@ -2667,16 +2666,16 @@ namespace VoiceConf
 
         public float GetChannelVolumeFromAttendee(string attendee)
         {
-            float found = 1.0f;
+            float lowestVolume = 1.0f;
             List<string> channels = GetChannelsAttendeePresentIn(attendee);
             foreach (string channel in channels)
             {
-                if (GetChannelVolume(channel) < found)
+                if (GetChannelVolume(channel) < lowestVolume)
                 {
-                    found = GetChannelVolume(channel);
+                    lowestVolume = GetChannelVolume(channel);
                 }
             }
-            return found;
+            return lowestVolume;
         }
 
         private List<string> GetChannelsAttendeePresentIn(string attendee)
@@ -2900,7 +2899,7 @@ namespace VoiceConf
                         if (attendee.getName() == VoiceManager.sGet().localMachineName)
                         {
                             previousActiveChannel = getActiveChannel();
-                            previourChannelType = getCurrentChannelType();
+                            previousChannelType = getCurrentChannelType();
                             setActiveChannel(getLinkBox2ndGenChannelName());
                             setCurrentChannelType(ChannelType.LINKBOX);
                             startRecording(recorder.RecordingStatus.IsRecordingFromMic, true, recorder.RecordingStatus.IsRecordingFromRemote);
@@ -2959,7 +2958,7 @@ namespace VoiceConf
             if (previousActiveChannel != null)
             {
                 setActiveChannel(previousActiveChannel);
-                setCurrentChannelType(previourChannelType);
+                setCurrentChannelType(previousChannelType);
             }
         }
 
@@ -2988,7 +2987,7 @@ namespace VoiceConf
         public void AdjustAudioRouteVolume(double percentage)
         {
             //1 = Max.  -1 = Min.
-            masterSpeaker.SetARSpeakerVolume((UInt32)(65535 * Math.Max(0, percentage)));
+            masterSpeaker.SetARSpeakerVolume((UInt32)(ConfigManager.maxVolume * Math.Max(0, percentage)));
         }
 
         public void MuteAudioRouteVolume(Boolean mute)
