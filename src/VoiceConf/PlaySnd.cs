@@ -1041,21 +1041,21 @@ namespace VoiceConf
         /// </summary>
         private int getSpace()
         {
-            int num = 0;
+            int playPos = 0;
 
             try
             {
-                num = playbackBuffer.CurrentPlayPosition;
+                playPos = playbackBuffer.CurrentPlayPosition;
 			}
             catch (Exception)
             {
             }
 
-            if (num < writePos)
+            if (playPos < writePos)
             {
-                return (totalBufferSize - writePos) + num;
+                return (totalBufferSize - writePos) + playPos;
             }
-            return num - writePos;
+            return playPos - writePos;
 
 		}
 
@@ -1064,21 +1064,21 @@ namespace VoiceConf
         /// </summary>
         private int getSpaceAudioRoute()
         {
-            int num = 0;
+            int playPos = 0;
 
             try
             {
-                num = audioRoutePlaybackBuffer.CurrentPlayPosition;
+                playPos = audioRoutePlaybackBuffer.CurrentPlayPosition;
             }
             catch (Exception)
             {
             }
 
-            if (num < audioRouteWritePos)
+            if (playPos < audioRouteWritePos)
             {
-                return (totalBufferSize - audioRouteWritePos) + num;
+                return (totalBufferSize - audioRouteWritePos) + playPos;
             }
-            return num - audioRouteWritePos;
+            return playPos - audioRouteWritePos;
         }
         
 		/// <summary>
@@ -1637,14 +1637,14 @@ namespace VoiceConf
         /// </summary>
         public byte[] ConvertFloatArrayToByteArray(float[] convertee)
         {
-            byte[] floatArray = new byte[convertee.Length * 2];
+            byte[] byteArray = new byte[convertee.Length * 2];
 
             for (int i = 0; i < convertee.Length; i++)
             {
-                BitConverter.GetBytes((short)(Math.Round(convertee[i]))).CopyTo(floatArray, (2 * i));
+                BitConverter.GetBytes((short)(Math.Round(convertee[i]))).CopyTo(byteArray, (2 * i));
             }
 
-            return floatArray;
+            return byteArray;
         }
 
         public float[] ConvertShortArrayToFloatArray(short[] convertee)
@@ -1700,7 +1700,7 @@ namespace VoiceConf
             playbackBufferDescription.Format = this.waveFormat;
 
 
-            compressWaveFormat.wFormatTag = 1;
+            compressWaveFormat.wFormatTag = (int)WaveLib.WaveFormatTag.WAVE_FORMAT_PCM;
             compressWaveFormat.nCHannels = 1;
             compressWaveFormat.nSamplesPerSec = (uint)WaveParameters.SAMPLESEC;
             compressWaveFormat.wBitsPerSample = 16;
@@ -1736,9 +1736,9 @@ namespace VoiceConf
 			this.playStats.queueLengthWrite = length;
 		}
 
-		public void setPacketId(long length)
+		public void setPacketId(long packetId)
 		{
-			this.playStats.packetId = length;
+			this.playStats.packetId = packetId;
 		}
 
 		public void resetPlaybackDriverCount()
@@ -1815,13 +1815,13 @@ namespace VoiceConf
 		/// </summary>
 		private void setAutoMicMute(float[] fPlayBuffer)
 		{
-			float f = 0.0f;
+			float meanLevel = 0.0f;
 			for (int i = 0; i < fPlayBuffer.Length; i++)
 			{
-				f += (float)Math.Abs(fPlayBuffer[i]);
+				meanLevel += Math.Abs(fPlayBuffer[i]);
 			}
-			f /= fPlayBuffer.Length;
-			if ((!micMuted) && (f > vm.getMuteMicThresholdLevel()))
+			meanLevel /= fPlayBuffer.Length;
+			if ((!micMuted) && (meanLevel > vm.getMuteMicThresholdLevel()))
 			{
 				Trace.WriteLine("Muting mic");
 				vm.Mic.MuteMic();
@@ -1830,7 +1830,7 @@ namespace VoiceConf
 
 				vm.updateGui.Invoke();
 			}
-			else if ((micMuted) && (f < 300))
+			else if ((micMuted) && (meanLevel < 300))
 			{
 				// silentCounter is reset only when the mic is muted, so it counts quiet chunks
 				// since the mute, not consecutive ones. The 101st quiet chunk unmutes.
@@ -1871,8 +1871,7 @@ namespace VoiceConf
 			{
 				foreach (SoundBuffer item in this.listOfUsers)
 				{
-					var inf = item.getPlayStats;
-					lst.Add(inf);
+					lst.Add(item.getPlayStats);
 				}
 			}
 
@@ -1886,8 +1885,7 @@ namespace VoiceConf
             {
                 foreach (SoundBuffer item in this.listOfUsers)
                 {
-                    var inf = item.senderId;
-                    lst.Add(inf);
+                    lst.Add(item.senderId);
                 }
             }
 
@@ -1938,8 +1936,7 @@ namespace VoiceConf
 		/// </summary>
 		internal byte[] MixNextBytes(byte[] dataToRemoteVCA, string channel, out byte[] dataToLinkBox)
 		{
-			var dataToLinkBoxCpy = dataToRemoteVCA.Clone();
-			dataToLinkBox = (byte[])dataToLinkBoxCpy;
+			dataToLinkBox = (byte[])dataToRemoteVCA.Clone();
 
 			lock (listOfUsers)
 			{
