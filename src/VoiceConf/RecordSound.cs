@@ -398,7 +398,7 @@ namespace VoiceConf
             // Only RECBUFFERSIZE / 2 samples are counted, which is the mono frame produced by the
             // downmix.
             for ( int i = 0; i < ( this.RECBUFFERSIZE / 2 ); i++ ) {
-                tmpSample = (short)(BitConverter.ToInt16(buffer, i * 2));
+                tmpSample = BitConverter.ToInt16(buffer, i * 2);
                 // Math.Abs throws on Int16.MinValue, so it is clamped one step up first.
                 if ( tmpSample == Int16.MinValue ) tmpSample = Int16.MinValue + 1; // Avoid overflow!
                 tmpSample = Math.Abs(tmpSample);
@@ -527,8 +527,6 @@ namespace VoiceConf
                             // instead of spinning.
                             if ( captureBuffer == null ) { Thread.Sleep(5); break; }
 
-                            int currentCapturePosition = captureBuffer.CurrentCapturePosition;
-
                             ReadPos = captureBuffer.CurrentReadPosition;
 
                             // Wrap-around of the capture ring: bytes from LastCapturePos to the
@@ -640,7 +638,6 @@ namespace VoiceConf
                     {
                         if (captureBuffer != null && captureBuffer.Capturing)
                         {
-                            int currentCapturePosition = captureBuffer.CurrentCapturePosition;
                             ReadPos = captureBuffer.CurrentReadPosition;
                             // The capture ring wraps around; when the read cursor is behind the
                             // last position, available bytes span the end of the ring. Example:
@@ -831,7 +828,7 @@ namespace VoiceConf
                     if (ConfigManager.twoWayCommunicationEnabled && ConfigManager.useNewEchoCancellation && ConfigManager.sGet().IsManikin)
                     {
                         // New echo cancellation !!! Activated by setting: twoWayCommunicationEnabled && useNewEchoCancellation)
-                        int echoIterationCounter = 160;            //To divide into 10ms frames
+                        int echoFrameSamples = 160;            //To divide into 10ms frames
 
                         int numShortSamples = ConfigManager.BufferSize / 2;   //RECBUFFERSIZE has 16 bit samples
                         short[] rec_int16 = new short[numShortSamples];
@@ -860,20 +857,20 @@ namespace VoiceConf
                         {
                             // Samples after the last whole 160-sample chunk are not processed and
                             // stay zero in rec_int16.
-                            if ((startPos + echoIterationCounter) > numShortSamples)
+                            if ((startPos + echoFrameSamples) > numShortSamples)
                             {   //Only whole 10 ms frames are processed.
                                 break;
                             }
 
                             //send played signal to device
-                            short[] tmpSnd = new short[echoIterationCounter];
-                            Array.Copy(lastPlayedSnd_int16, startPos, tmpSnd, 0, echoIterationCounter);
+                            short[] tmpSnd = new short[echoFrameSamples];
+                            Array.Copy(lastPlayedSnd_int16, startPos, tmpSnd, 0, echoFrameSamples);
                             vManager.webrtc_voe.Play_int(tmpSnd);
 
                             //Send recorded audio to webrtc Automatic Echo Cancellation and noise reduction
-                            short[] tmpPlayed = new short[echoIterationCounter];
-                            short[] tmpRec = new short[echoIterationCounter];
-                            Array.Copy(data_int16, startPos, tmpPlayed, 0, echoIterationCounter);
+                            short[] tmpPlayed = new short[echoFrameSamples];
+                            short[] tmpRec = new short[echoFrameSamples];
+                            Array.Copy(data_int16, startPos, tmpPlayed, 0, echoFrameSamples);
 
                             // Delay used for the echo cancellation
                             int instant_delay = ConfigManager.echoDelayNewEchoCancellation;
@@ -882,20 +879,20 @@ namespace VoiceConf
                             vManager.webrtc_voe.Record_int(tmpPlayed, tmpRec, instant_delay);
 
                             //Fill mic rec with result
-                            Array.Copy(tmpRec, 0, rec_int16, startPos, echoIterationCounter);
+                            Array.Copy(tmpRec, 0, rec_int16, startPos, echoFrameSamples);
 
-                            startPos = startPos + echoIterationCounter;
+                            startPos = startPos + echoFrameSamples;
 
                             // Write echo cancelled recording to file for test
                             if (ConfigManager.recordPlayedAndRecordedSound)
                             {
                                 // Two shorts per stereo frame of two bytes each: 160 * 2 * 2 = 640
                                 // bytes written per chunk.
-                                int numWriteBytes = echoIterationCounter * 2 * 2;
+                                int numWriteBytes = echoFrameSamples * 2 * 2;
                                 byte[] fieldArray = new byte[numWriteBytes];
-                                short[] stereoSamples = new short[echoIterationCounter * 2];
+                                short[] stereoSamples = new short[echoFrameSamples * 2];
 
-                                for (int i_c = 0; i_c < echoIterationCounter; i_c++)
+                                for (int i_c = 0; i_c < echoFrameSamples; i_c++)
                                 {
                                     // Left channel holds the played reference, right holds either
                                     // the cancelled or the raw recording, for side-by-side
@@ -1072,12 +1069,12 @@ namespace VoiceConf
 
         private float[] ConvertByteArrayToFloatArray(Byte[] byteArray)
         {
-            float[] convertee = new float[byteArray.Length / 2];
-            for ( int i = 0; i < convertee.Length; i += 1 ) {
+            float[] floatArray = new float[byteArray.Length / 2];
+            for ( int i = 0; i < floatArray.Length; i += 1 ) {
                 // Samples keep their 16-bit range as floats, not normalised to -1..1.
-                convertee[i] = BitConverter.ToInt16(byteArray, i * 2);
+                floatArray[i] = BitConverter.ToInt16(byteArray, i * 2);
             }
-            return convertee;
+            return floatArray;
         }
         private byte[] ConvertShortArrayToByteArray(short[] shortArray)
         {

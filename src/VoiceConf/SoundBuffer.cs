@@ -134,9 +134,9 @@ namespace VoiceConf
       return isbuffering;
     }
 
-    public void setBuffering(bool var)
+    public void setBuffering(bool buffering)
     {
-      isbuffering = var;
+      isbuffering = buffering;
     }
 
     public string getSeqNosInJBuf()
@@ -201,11 +201,11 @@ namespace VoiceConf
           // Keep a list of the last packets before they are added to the jitter buffer to check for loss
           if (recSeqNosList.Count >= ConfigManager.recSeqNosListMaxSize)
           {
-            TimeSpan lastTs = recSeqNosList.Values[0];
-            long lastSeqNo = recSeqNosList.Keys[0];
+            TimeSpan oldestTs = recSeqNosList.Values[0];
+            long oldestSeqNo = recSeqNosList.Keys[0];
 
             // Packet loss per definition is, when a missing packet gets detected after it got added to the recSeqNosList and is removed again
-            if (lastSeqNo != lastSeqNoRemovedFromRecSeqNosList + 1)
+            if (oldestSeqNo != lastSeqNoRemovedFromRecSeqNosList + 1)
             {
               playStats.packetLoss++;
               dynPrefetchPacketLoss = true;
@@ -215,7 +215,7 @@ namespace VoiceConf
               // Jitter is the arrival-time difference between two consecutive evicted frames minus
               // the nominal frame interval. For example, with arrivals 25 ms apart and a 20 ms
               // interval, newJitter is 5.
-              newJitter = lastTs.TotalMilliseconds - this.lastTs.TotalMilliseconds - ConfigManager.frameInterval;
+              newJitter = oldestTs.TotalMilliseconds - lastTs.TotalMilliseconds - ConfigManager.frameInterval;
               playStats.newJitter = newJitter;
               newAbsJitter = Math.Abs(newJitter);
 
@@ -235,13 +235,13 @@ namespace VoiceConf
               // Frames per second are estimated from the sequence span and the elapsed time
               // between this packet and the evicted one. For example, 10 frames over 200 ms gives
               // 50.
-              newFramesPerSec = ((ts.TotalMilliseconds > lastTs.TotalMilliseconds) ? (packetId - lastSeqNo) * 1000 / (ts.TotalMilliseconds - lastTs.TotalMilliseconds) : 0);
+              newFramesPerSec = ((ts.TotalMilliseconds > oldestTs.TotalMilliseconds) ? (packetId - oldestSeqNo) * 1000 / (ts.TotalMilliseconds - oldestTs.TotalMilliseconds) : 0);
               avgFramesPerSec += (newFramesPerSec - avgFramesPerSec) / (double)ConfigManager.calcAvgFramesPerSecFactor;
               playStats.newFramesPerSec = newFramesPerSec;
               playStats.avgFramesPerSec = avgFramesPerSec;
             }      
-            this.lastTs = lastTs;
-            lastSeqNoRemovedFromRecSeqNosList = lastSeqNo;
+            lastTs = oldestTs;
+            lastSeqNoRemovedFromRecSeqNosList = oldestSeqNo;
 
             recSeqNosList.RemoveAt(0);
           }
@@ -298,7 +298,7 @@ namespace VoiceConf
           {
             if (shrinkToPrefetchOngoing && ConfigManager.shrinkToPrefetchDelSilence)
             {
-              if (jBuf.Count > (int)currentPrefetchSize)
+              if (jBuf.Count > currentPrefetchSize)
               {
                 int value = 0;
 
@@ -526,14 +526,14 @@ namespace VoiceConf
                     }
                     else if (formaterType == VoiceConfTypes.SoundFormatterType.OPUS)
                     {
-                      int opusSamples;
+                      int decodedLength;
 
                       OpusDotNet.OpusDecoder opusDecoder = buffOwner.vm.getOpusDecompressor(senderId);
-                      data = opusDecoder.Decode(rawData, rawData.Length, out opusSamples);
+                      data = opusDecoder.Decode(rawData, rawData.Length, out decodedLength);
                       // The decoder reports a length, and the buffer is trimmed to it so that no
                       // bytes beyond the decoded audio are played. The trim relies on that value
                       // being a byte count.
-                      System.Array.Resize<byte>(ref data, (int)opusSamples);
+                      System.Array.Resize<byte>(ref data, decodedLength);
                       ret = true;
                     }
                     else
@@ -556,7 +556,7 @@ namespace VoiceConf
                     if (shrinkToPrefetchDelOldestIntervalCounter >= ConfigManager.shrinkToPrefetchDelOldestInterval)
                     {
                       shrinkToPrefetchDelOldestIntervalCounter = 0;
-                      if (jBuf.Count > (int)currentPrefetchSize)
+                      if (jBuf.Count > currentPrefetchSize)
                       {
                         isRepeat = true;
                         ret = false;
@@ -576,7 +576,7 @@ namespace VoiceConf
                   }
                   else if (shrinkToPrefetchOngoing && ConfigManager.shrinkToPrefetchDelSilence)
                   {
-                    if (jBuf.Count > (int)currentPrefetchSize)
+                    if (jBuf.Count > currentPrefetchSize)
                     {
                       // Delete or skip frame only when this frame contains "silence" data
                       int value = 0;
@@ -689,7 +689,7 @@ namespace VoiceConf
                 else
                 {
                   NetDataLib.ClientWarningManager.get().reportTrace("RX93 getBuf JB after decoder sn " + lastRxSn + " snd " + m_senderId + " ch " + channel + " jbLen " + jBuf.Count + " " + getSeqNosInJBuf());
-                  data = (byte[])packetData.getSoundDataFromBuff();
+                  data = packetData.getSoundDataFromBuff();
                   ret = true;
                 }
 
@@ -806,7 +806,7 @@ namespace VoiceConf
         playStats.maxJbLenLastInt = (jBuf.Count > playStats.maxJbLenLastInt) ? jBuf.Count : playStats.maxJbLenLastInt;
 
         // Check if we should start a shrink of jitter buffer to prefetch size due to overall min jb buffer of last interval is greater than prefetch size
-        if (!shrinkToPrefetchOngoing && ConfigManager.shrinkDynPrefetch && dynPrefetchFrameCount > ConfigManager.dynPrefetchDownInt && minJbSizeLastInterval > (int)currentPrefetchSize)
+        if (!shrinkToPrefetchOngoing && ConfigManager.shrinkDynPrefetch && dynPrefetchFrameCount > ConfigManager.dynPrefetchDownInt && minJbSizeLastInterval > currentPrefetchSize)
         {
             if (ConfigManager.shrinkToPrefetchDelSilence || ConfigManager.shrinkToPrefetchDelOldest)
             {
