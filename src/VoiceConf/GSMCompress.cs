@@ -9,7 +9,7 @@ namespace VoiceConf
         public GSMCompress()
         {
             codecname = "Microsoft GSM 6.10";
-            wFormatTagID = (short)0x31;
+            wFormatTagID = 0x31;
             formaterType = SoundFormatterType.GSM_6_10;
         }
     }

@@ -14,7 +14,7 @@ namespace VoiceConf
 		public GSMDeCompress()
 		{
 			codecname		= "Microsoft GSM 6.10";
-			wFormatTagID			= (short)0x31;
+			wFormatTagID			= 0x31;
 			formaterType	= SoundFormatterType.GSM_6_10;
 		}
 	}

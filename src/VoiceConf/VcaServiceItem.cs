@@ -36,7 +36,7 @@ namespace VoiceConf
                 {
                     return;
                 }
-                _vcaType = value; ;
+                _vcaType = value;
 
             }
         }

@@ -221,7 +221,7 @@ namespace VoiceConf
 
         public void closeWLan()
         {
-            int result = WlanCloseHandle(clientHandle, IntPtr.Zero);
+            WlanCloseHandle(clientHandle, IntPtr.Zero);
         }
 
         /// <summary>
@@ -232,7 +232,7 @@ namespace VoiceConf
         public int setBackgroundScanEnabled(bool scanEnabled)
         {
             Guid guid;
-            IntPtr phyPowerPtr = new IntPtr();
+            IntPtr dataPtr = new IntPtr();
 
             try
             {
@@ -262,18 +262,18 @@ namespace VoiceConf
                         try
                         {
                             // This buffer comes from AllocHGlobal, so FreeHGlobal releases it.
-                            phyPowerPtr = Marshal.AllocHGlobal(4);
-                            Marshal.WriteInt32(phyPowerPtr, radioState);
+                            dataPtr = Marshal.AllocHGlobal(4);
+                            Marshal.WriteInt32(dataPtr, radioState);
                             returned = WlanSetInterface(clientHandle,
                                                       ref guid,
                                                       WLAN_INTF_OPCODE.wlan_intf_opcode_background_scan_enabled,
                                                       4,
-                                                      phyPowerPtr,
+                                                      dataPtr,
                                                       IntPtr.Zero);
                         }
                         finally
                         {
-                            Marshal.FreeHGlobal(phyPowerPtr);
+                            Marshal.FreeHGlobal(dataPtr);
                         }
                         if (returned == 0)
                             return 1;
@@ -288,13 +288,12 @@ namespace VoiceConf
         }
 
         /// <summary>
-        /// Same as setBackgroundScanEnabled but for media streaming mode. The parameter name is
-        /// reused, and true writes 1.
+        /// Same as setBackgroundScanEnabled but for media streaming mode: true writes 1.
         /// </summary>
-        public int setStreamingMediaModeEnabled(bool scanEnabled)
+        public int setStreamingMediaModeEnabled(bool enabled)
         {
             Guid guid;
-            IntPtr phyPowerPtr = IntPtr.Zero;
+            IntPtr dataPtr = IntPtr.Zero;
 
             try
             {
@@ -314,7 +313,7 @@ namespace VoiceConf
 
                         int radioState = 0;
 
-                        if (scanEnabled)
+                        if (enabled)
                         {
                             radioState = 1;
                         }
@@ -323,18 +322,18 @@ namespace VoiceConf
 
                         try
                         {
-                            phyPowerPtr = Marshal.AllocHGlobal(4);
-                            Marshal.WriteInt32(phyPowerPtr, radioState);
+                            dataPtr = Marshal.AllocHGlobal(4);
+                            Marshal.WriteInt32(dataPtr, radioState);
                             returned = WlanSetInterface(clientHandle,
                                                       ref guid,
                                                       WLAN_INTF_OPCODE.wlan_intf_opcode_media_streaming_mode,
                                                       4,
-                                                      phyPowerPtr,
+                                                      dataPtr,
                                                       IntPtr.Zero);
                         }
                         finally
                         {
-                            Marshal.FreeHGlobal(phyPowerPtr);
+                            Marshal.FreeHGlobal(dataPtr);
                         }
                         if (returned == 0)
                             return 1;
@@ -354,10 +353,10 @@ namespace VoiceConf
         /// </summary>
         public int GetBackgroundScanEnabled()
         {
-            IntPtr phyPowerPtr = IntPtr.Zero;
+            IntPtr dataPtr = IntPtr.Zero;
             try
             {
-                uint queryType;
+                uint dataSize;
                 WLAN_OPCODE_VALUE_TYPE opType;
 
                 IntPtr pIfaceList;
@@ -377,8 +376,8 @@ namespace VoiceConf
                                                    ref guid,
                                                    WLAN_INTF_OPCODE.wlan_intf_opcode_background_scan_enabled,
                                                    IntPtr.Zero,
-                                                   out queryType,
-                                                   out phyPowerPtr,
+                                                   out dataSize,
+                                                   out dataPtr,
                                                    out opType);
 
                         if (result == 0)
@@ -387,11 +386,11 @@ namespace VoiceConf
                             {
                                 // The finally block frees the WLAN-allocated result after the
                                 // value has been read and before it is returned.
-                                return Marshal.ReadInt32(phyPowerPtr);
+                                return Marshal.ReadInt32(dataPtr);
                             }
                             finally
                             {
-                                WlanFreeMemory(phyPowerPtr);
+                                WlanFreeMemory(dataPtr);
                             }
                         }
                     }
@@ -408,10 +407,10 @@ namespace VoiceConf
         /// </summary>
         public int GetStreamingModeEnabled()
         {
-            IntPtr phyPowerPtr = IntPtr.Zero;
+            IntPtr dataPtr = IntPtr.Zero;
             try
             {
-                uint queryType;
+                uint dataSize;
                 WLAN_OPCODE_VALUE_TYPE opType;
 
                 IntPtr pIfaceList;
@@ -431,19 +430,19 @@ namespace VoiceConf
                                                    ref guid,
                                                    WLAN_INTF_OPCODE.wlan_intf_opcode_media_streaming_mode,
                                                    IntPtr.Zero,
-                                                   out queryType,
-                                                   out phyPowerPtr,
+                                                   out dataSize,
+                                                   out dataPtr,
                                                    out opType);
 
                         if (result == 0)
                         {
                             try
                             {
-                                return Marshal.ReadInt32(phyPowerPtr);
+                                return Marshal.ReadInt32(dataPtr);
                             }
                             finally
                             {
-                                WlanFreeMemory(phyPowerPtr);
+                                WlanFreeMemory(dataPtr);
                             }
                         }
                     }

@@ -289,7 +289,7 @@ namespace VoiceConf
             FileStream fs = null;
 
             // Audio format code: always PCM.
-            Int16 channels = 1;
+            Int16 audioFormat = 1;
 
             try
             {
@@ -304,17 +304,17 @@ namespace VoiceConf
                 ms.Write(enc.GetBytes("RIFF"), 0, 4);
                 // The RIFF size is the data length plus the 36 header bytes that follow this
                 // field. For 32000 data bytes it is 32036.
-                ms.Write(BitConverter.GetBytes((Int32)(wavBytes.Length + 36)), 0, 4);
+                ms.Write(BitConverter.GetBytes(wavBytes.Length + 36), 0, 4);
                 ms.Write(enc.GetBytes("WAVE"), 0, 4);
                 ms.Write(enc.GetBytes("fmt "), 0, 4);
-                ms.Write(BitConverter.GetBytes((Int32)16), 0, 4);
-                // The audio format code 1 (PCM) comes from the channels local, which is 1.
-                ms.Write(BitConverter.GetBytes((Int16)channels), 0, 2); // PCM but can be anything
-                ms.Write(BitConverter.GetBytes((Int16)waveFormat.Channels), 0, 2);
-                ms.Write(BitConverter.GetBytes((Int32)waveFormat.SamplesPerSecond), 0, 4);
-                ms.Write(BitConverter.GetBytes((Int32)waveFormat.AverageBytesPerSecond), 0, 4);
-                ms.Write(BitConverter.GetBytes((Int16)waveFormat.BlockAlignment), 0, 2);
-                ms.Write(BitConverter.GetBytes((Int16)waveFormat.BitsPerSample), 0, 2);
+                ms.Write(BitConverter.GetBytes(16), 0, 4);
+                // The audio format code 1 (PCM) comes from the audioFormat local, which is 1.
+                ms.Write(BitConverter.GetBytes(audioFormat), 0, 2); // PCM but can be anything
+                ms.Write(BitConverter.GetBytes(waveFormat.Channels), 0, 2);
+                ms.Write(BitConverter.GetBytes(waveFormat.SamplesPerSecond), 0, 4);
+                ms.Write(BitConverter.GetBytes(waveFormat.AverageBytesPerSecond), 0, 4);
+                ms.Write(BitConverter.GetBytes(waveFormat.BlockAlignment), 0, 2);
+                ms.Write(BitConverter.GetBytes(waveFormat.BitsPerSample), 0, 2);
                 ms.Write(enc.GetBytes("data"), 0, 4);
                 ms.Write(BitConverter.GetBytes(wavBytes.Length), 0, 4);
                 // write the header prefixed to the data on the file
@@ -439,8 +439,8 @@ namespace VoiceConf
                 {
                     // The channel sum is divided by the channel count, so it stays in the Int16
                     // range.
-                    byte[] wavDataMsossOut = new byte[(int)(fileWavData.Length / channels)];
-                    for (int byteC = 0; byteC < wavDataMsossOut.Length; byteC += 2)
+                    byte[] wavDataMonoOut = new byte[fileWavData.Length / channels];
+                    for (int byteC = 0; byteC < wavDataMonoOut.Length; byteC += 2)
                     {
                         // Add the individual channels
                         float totalAudio = 0;
@@ -450,9 +450,9 @@ namespace VoiceConf
                             // n*2*channels + channel*2, because byteC is already n*2.
                             totalAudio += BitConverter.ToInt16(fileWavData, (byteC * channels) + (channel * 2));
                         }
-                        BitConverter.GetBytes((Int16)Math.Round(totalAudio / channels)).CopyTo(wavDataMsossOut, byteC);
+                        BitConverter.GetBytes((Int16)Math.Round(totalAudio / channels)).CopyTo(wavDataMonoOut, byteC);
                     }
-                    fileWavData = wavDataMsossOut;
+                    fileWavData = wavDataMonoOut;
                 }
                 waveFormat.Channels = 1;    // Forced to 1 mono channel.
 
@@ -496,7 +496,7 @@ namespace VoiceConf
                     for (int byteC = 0; byteC < downSampledWav.Length; byteC += 2)
                     {
                         // Position is where the sample lies in original file.
-                        BitConverter.GetBytes((Int16)Math.Round((float)(BitConverter.ToInt16(fileWavData, (int)((byteC / 2) * ratio) * 2)))).CopyTo(downSampledWav, byteC);
+                        BitConverter.GetBytes(BitConverter.ToInt16(fileWavData, (int)((byteC / 2) * ratio) * 2)).CopyTo(downSampledWav, byteC);
                     }
                     fileWavData = downSampledWav;
                 }
